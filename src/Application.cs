@@ -6,8 +6,6 @@ using UnityEngine.EventSystems;
 
 namespace DravaRio
 {
-    public enum ShowPhase { Ready, Starting, Spinning, Revealing, Ended, Results, Intro }
-
     public sealed class LotteryApp : MonoBehaviour
     {
         public const float IntroDuration = 7.2f;
@@ -79,7 +77,7 @@ namespace DravaRio
             backbuffer.depth = -100;
             if (!FindAnyObjectByType<EventSystem>())
                 new GameObject("Event System", typeof(EventSystem), typeof(StandaloneInputModule));
-            DataRoot = Argument("--data-root") ?? DefaultDataRoot;
+            DataRoot = Path.GetFullPath(Argument("--data-root") ?? DefaultDataRoot);
             Directory.CreateDirectory(DataRoot);
             var languagePath = Path.Combine(DataRoot, "language.txt");
             // A saved choice wins. Otherwise Chinese system languages map to "zh" and everything
@@ -158,7 +156,7 @@ namespace DravaRio
                 if (PhaseAge >= 3.1f) Attempt(() => { Service.CompleteDisplay(); SetPhase(ShowPhase.Results); });
             }
             var remote = StageWindow ? StageWindow.TakeKey() : 0;
-            if (Input.GetKeyDown(KeyCode.F11)) Attempt(StageWindow.Show);
+            if (Input.GetKeyDown(KeyCode.F1)) Attempt(StageWindow.Show);
             // After a focus change, show keys stay blocked until Space and Return are both
             // released. A key held while switching windows then cannot start or reveal a draw.
             if (releaseKeys && !Input.GetKey(KeyCode.Space) && !Input.GetKey(KeyCode.Return)) releaseKeys = false;

@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace DravaRio
 {
-    [Serializable] public class Person { public string id, name, avatar, thumbnail; public string source = ""; }
+    [Serializable] public class Person { public string id, name, avatar, thumbnail; public string source = ""; public bool hasAvatar => !string.IsNullOrEmpty(avatar) && !avatar.StartsWith("demo:"); }
     [Serializable] public class Prize
     {
         /// <summary>

@@ -144,12 +144,12 @@ namespace DravaRio
 
         /// <summary>
         /// In the lobby, the first applicable message wins: a preparation issue, then nothing left
-        /// to draw, then a pending replacement, then rehearsal. The intro countdown is 10 minus
-        /// PhaseAge, floored at 0. For example, a PhaseAge of 3.4 shows 7.
+        /// to draw, then a pending replacement, then rehearsal. The intro countdown is
+        /// LotteryApp.IntroDuration minus PhaseAge, floored at 0. For example, a PhaseAge of 3.4 shows 4.
         /// </summary>
         string PhaseText()
         {
-            if(app.Phase==ShowPhase.Lobby)
+            if(app.Phase==ShowPhase.Ready)
             {
                 if(!string.IsNullOrEmpty(app.PreparationIssue))return app.PreparationIssue;
                 if(!app.CanStartDraw)return L.T("当前奖品已抽完或无可抽人员");
@@ -157,7 +157,7 @@ namespace DravaRio
                 if(app.Service.Store.Rehearsal)return L.T("彩排就绪 · 使用虚构人员");
             }
             if(app.Phase==ShowPhase.Spinning&&app.Cooldown>0)return L.T("防误触保护  ")+app.Cooldown.ToString("0.0")+" s";
-            return app.Phase==ShowPhase.Intro?L.T("开场点亮 · ")+Mathf.Max(0,10-app.PhaseAge).ToString("0")+" s"
+            return app.Phase==ShowPhase.Intro?L.T("开场点亮 · ")+Mathf.Max(0,LotteryApp.IntroDuration-app.PhaseAge).ToString("0")+" s"
                 :app.Phase==ShowPhase.Starting?L.T("正在启动能量核心")
                 :app.Phase==ShowPhase.Spinning?L.T("抽奖进行中 · 可以揭晓")
                 :app.Phase==ShowPhase.Revealing?L.T("结果已保存 · 正在揭晓")
@@ -311,7 +311,7 @@ namespace DravaRio
             float buttonY=phaseY+48,buttonGap=12,buttonW=(mainW-buttonGap*2)/3f;
             // In the lobby, a preparation issue replaces the draw controls with setup steps. draw,
             // reveal, next and cooldown then stay null, and Update leaves them alone.
-            bool noRoster=app.Phase==ShowPhase.Lobby&&!string.IsNullOrEmpty(app.PreparationIssue);
+            bool noRoster=app.Phase==ShowPhase.Ready&&!string.IsNullOrEmpty(app.PreparationIssue);
             if(noRoster)
             {
                 Ui.Button(body,L.T("1. 导入名单"),mainX,buttonY,buttonW,54,()=>ShowTab(1),d.people.Count==0);

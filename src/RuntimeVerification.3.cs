@@ -36,7 +36,7 @@ IEnumerator Start(){
  // Each single-purpose mode runs one group of checks, writes its own JSON report and quits with 1
  // if anything failed, otherwise 0.
  if(LotteryApp.Argument("--button-motion-only")!=null){
-  yield return ButtonMotionPreview();Application.Quit(failed?1:0);yield break;
+  yield return CaptureButtonMotion();Application.Quit(failed?1:0);yield break;
  }
  if(LotteryApp.Argument("--prize-language-only")!=null){
   yield return PrizeLanguageChecks();
@@ -54,7 +54,7 @@ IEnumerator Start(){
   Application.Quit(failed?1:0);yield break;
  }
  if(LotteryApp.Argument("--production-audit-only")!=null){
-  yield return ProductionAudit();
+  yield return Run();
   File.WriteAllText(Path.Combine(directory,"production-audit.json"),"{\"passed\":"+(!failed).ToString().ToLowerInvariant()+",\"checks\":"+checks+"}");
   Application.Quit(failed?1:0);yield break;
  }

@@ -23,7 +23,7 @@ namespace DravaRio
             // Realtime waits keep working when animations change timeScale.
             yield return new WaitForSecondsRealtime(.5f);
             Check(app.StageWindow.Visible && app.StageWindow.Frames > 0, "independent stage window presents live Metal frames");
-            Check(app.Phase == ShowPhase.Gift
+            Check(app.Phase == ShowPhase.Ready
                 && !app.Stage.transform.Find("Orange pearl core").gameObject.activeSelf
                 && !app.Stage.transform.Find("Curved photo mosaic").gameObject.activeSelf
                 && !app.Stage.transform.Find("Photo seam particles").gameObject.activeSelf
@@ -110,7 +110,7 @@ namespace DravaRio
             Check(Mathf.Abs(sphereCenter.x - .5f) < .01f && sphereCenter.y > .44f && sphereCenter.y < .5f
                 && sphereTop.y < .84f && sphereBottom.y > .13f,
                 "photo sphere centers in content area with clear heading and footer space");
-            yield return HaloRenderChecks();
+            yield return VerifyHalo3D();
 
             // Preserve the readable geometry contract across representative aspect ratios.
             foreach (Vector2Int size in new[] { new Vector2Int(2520, 1080), new Vector2Int(2560, 720), new Vector2Int(3840, 720), new Vector2Int(3840, 960) })

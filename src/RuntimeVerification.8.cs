@@ -18,10 +18,12 @@ namespace DravaRio
         {
             app.View.ShowTab(0);
             yield return null;
-            Button main = FindButton("开始抽奖   SPACE");
-            Button musicButton = FindButton("压低 / 恢复音乐");
+            var layout = default(ButtonLayout);
+            Button main = FindViewButton("开始抽奖   SPACE", ref layout);
+            Button musicButton = FindViewButton("压低 / 恢复音乐", ref layout);
             Rect original = ((RectTransform)main.transform).rect;
             Vector3 origin = main.transform.position;
+            layout = new ButtonLayout { original = original, origin = origin, main = main };
             PointerEventData pointer = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
             int frames = 0, nextEvent = 0;
             float start = Time.unscaledTime, nextCapture = start;
@@ -70,7 +72,7 @@ namespace DravaRio
                     if (nextEvent == 6 && elapsed >= 4.4f) { ExecuteEvents.Execute(musicButton.gameObject, pointer, ExecuteEvents.pointerUpHandler); nextEvent++; }
                     if (nextEvent == 7 && elapsed >= 5f) { ExecuteEvents.Execute(musicButton.gameObject, pointer, ExecuteEvents.pointerExitHandler); EventSystem.current.SetSelectedGameObject(null); nextEvent++; }
                     // From here musicButton refers to the add-prize button on tab 2.
-                    if (nextEvent == 8 && elapsed >= 5.5f) { app.View.ShowTab(2); musicButton = FindButton("新增奖品"); ExecuteEvents.Execute(musicButton.gameObject, pointer, ExecuteEvents.pointerEnterHandler); nextEvent++; }
+                    if (nextEvent == 8 && elapsed >= 5.5f) { app.View.ShowTab(2); musicButton = FindViewButton("新增奖品", ref layout); ExecuteEvents.Execute(musicButton.gameObject, pointer, ExecuteEvents.pointerEnterHandler); nextEvent++; }
                     if (nextEvent == 9 && elapsed >= 6.2f) { ExecuteEvents.Execute(musicButton.gameObject, pointer, ExecuteEvents.pointerDownHandler); nextEvent++; }
                     if (nextEvent == 10 && elapsed >= 6.55f) { ExecuteEvents.Execute(musicButton.gameObject, pointer, ExecuteEvents.pointerUpHandler); nextEvent++; }
                     if (nextEvent == 11 && elapsed >= 7.2f) { ExecuteEvents.Execute(musicButton.gameObject, pointer, ExecuteEvents.pointerExitHandler); EventSystem.current.SetSelectedGameObject(null); nextEvent++; }
@@ -96,7 +98,7 @@ namespace DravaRio
                         // s, after the music release at 4.4.
                         if (frames == 24 || frames == 43 || frames == 51 || frames == 108)
                             File.WriteAllBytes(Path.Combine(directory, "motion-frame-" + frames + ".png"), gpu.EncodeToPNG());
-                        if (nextEvent < 8) Reopen(main, original, origin);
+                        if (nextEvent < 8) CheckMainButtonUnmoved(ref layout);
                     }
                 }
             }
@@ -115,7 +117,7 @@ namespace DravaRio
                 app.View.ShowTab(2);
                 yield return null;
                 yield return Capture("corners-" + language + "-idle");
-                Button add = FindButton("新增奖品");
+                Button add = FindViewButton("新增奖品", ref layout);
                 ExecuteEvents.Execute(add.gameObject, pointer, ExecuteEvents.pointerEnterHandler);
                 yield return new WaitForSecondsRealtime(0.25f);
                 yield return Capture("corners-" + language + "-hover");
@@ -130,15 +132,15 @@ namespace DravaRio
                 ExecuteEvents.Execute(help.gameObject, pointer, ExecuteEvents.pointerEnterHandler);
                 yield return new WaitForSecondsRealtime(0.25f);
                 yield return Capture("corners-" + language + "-help-hover");
-                LogButtonState("hover", help);
+                LogButtonText("hover", help);
                 ExecuteEvents.Execute(help.gameObject, pointer, ExecuteEvents.pointerExitHandler);
-                Button template = FindButton("新增机动模板");
+                Button template = FindViewButton("新增机动模板", ref layout);
                 ExecuteEvents.Execute(template.gameObject, pointer, ExecuteEvents.pointerEnterHandler);
                 yield return new WaitForSecondsRealtime(0.30f);
                 yield return Capture("corners-" + language + "-scroll-edge-hover");
                 // Logged 0.3 s after the exit, so the help button's exit transition has had time
                 // to settle.
-                LogButtonState("exit", help);
+                LogButtonText("exit", help);
                 ExecuteEvents.Execute(template.gameObject, pointer, ExecuteEvents.pointerExitHandler);
             }
             // Seconds use invariant culture so the JSON always has a decimal point. The crop is in
@@ -189,10 +191,11 @@ namespace DravaRio
             // The translucent difference is divided by the fully opaque difference. For example,
             // 0.9 / 4.0 = 0.225 lies inside the 0.02–0.45 band. Math.Max prevents division by zero
             // when the opaque frame shows no difference.
-            double meanDifference = Meaningful(translucent, background, 0, stageCenter, stageRadius), opaqueDifference = Meaningful(opaque, background, 0, stageCenter, stageRadius), relativeContrast = meanDifference / Math.Max(0.001, opaqueDifference);
-            double rear = Meaningful(background, culled, 1, stageCenter, stageRadius), rotation = Meaningful(translucent, rotated, 2, stageCenter, stageRadius);
-            double surfaceFlowMotion = Meaningful(photoBefore, photoAfter, 3, stageCenter, stageRadius);
-            double backgroundMotion = Meaningful(backgroundBefore, backgroundAfter, 4, stageCenter, stageRadius);
+            var probe = new PortraitRegion { center = stageCenter, radius = stageRadius };
+            double meanDifference = RegionDifference(translucent, background, 0, ref probe), opaqueDifference = RegionDifference(opaque, background, 0, ref probe), relativeContrast = meanDifference / Math.Max(0.001, opaqueDifference);
+            double rear = RegionDifference(background, culled, 1, ref probe), rotation = RegionDifference(translucent, rotated, 2, ref probe);
+            double surfaceFlowMotion = RegionDifference(photoBefore, photoAfter, 3, ref probe);
+            double backgroundMotion = RegionDifference(backgroundBefore, backgroundAfter, 4, ref probe);
             Check(surfaceFlowMotion > .05, "surface flow produces distinct moving emissive highlights across photo seams");
             Check(backgroundMotion > .02, "animated nebula and parallax stars visibly change background pixels");
             Check(meanDifference > .01 && relativeContrast > .02 && relativeContrast < .45, "foreground particles visibly blend over photos while preserving their contrast");
