@@ -203,6 +203,11 @@ public sealed class VisualQueue {
  sealed class Bag { public Queue<string> pending=new Queue<string>(); }
  readonly Dictionary<string,Bag> bags=new Dictionary<string,Bag>();readonly System.Random random=new System.Random();
  Dictionary<string,Person> current=new Dictionary<string,Person>();Bag active;
+ /// <summary>
+ /// Each key keeps its own shuffle state (for example the eligible pool and the whole roster); ids
+ /// no longer in the source are dropped from the pending queue.
+ /// </summary>
+ public void SetSource(IEnumerable<Person> people,string key){current=new Dictionary<string,Person>();foreach(var p in people)current[p.id]=p;if(!bags.TryGetValue(key,out active))bags[key]=active=new Bag();active.pending=new Queue<string>(active.pending.Where(current.ContainsKey));}
  public Person Next(){
   if(current.Count==0)return null;
   // Fisher–Yates reshuffle each time the queue empties, so every face is shown once per round

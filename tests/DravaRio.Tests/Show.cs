@@ -1,0 +1,61 @@
+using System;
+using System.IO;
+using System.Linq;
+using DravaRio;
+using Xunit;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using Object = UnityEngine.Object;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace DravaRio.Tests
+{
+    /// <summary>
+    /// Boots the program as the Player does, through the engine stand-in's loop, in a fresh home
+    /// folder: the default data root then lies inside it.
+    /// </summary>
+    public sealed class Show : IDisposable
+    {
+        public readonly string Home = Path.Combine(Path.GetTempPath(), "dravario-test-" + Guid.NewGuid().ToString("N"));
+        public LotteryApp App { get; private set; }
+        public string Root => App.DataRoot;
+
+        public Show(Action<string> prepare = null)
+        {
+            Directory.CreateDirectory(Path.Combine(Home, "Documents"));
+            Environment.SetEnvironmentVariable("HOME", Home);
+            prepare?.Invoke(LotteryApp.DefaultDataRoot);
+            PlayerHost.Boot(typeof(LotteryApp).Assembly);
+            Frames(2);
+            App = Object.FindAnyObjectByType<LotteryApp>();
+        }
+
+        public void Frames(int count = 1) { for (int i = 0; i < count; i++) PlayerHost.Step(); }
+
+        /// <summary>Moves the clock forward and runs a frame.</summary>
+        public void Wait(float seconds) { PlayerHost.Advance(seconds); Frames(); }
+
+        public void Press(KeyCode key) { PlayerHost.Press(key); Frames(); }
+
+        /// <summary>Clicks an interactable button by its object name or label, as the QA harness does.</summary>
+        public void Click(string label)
+        {
+            var button = Object.FindObjectsByType<Button>(FindObjectsSortMode.None).FirstOrDefault(b => b.interactable && (b.name == L.T(label) || b.GetComponentInChildren<TextMeshProUGUI>()?.text == L.T(label)));
+            Assert.True(button, "UI button not found: " + label);
+            button.onClick.Invoke();
+            Frames();
+        }
+
+        public bool Has(string label) => Object.FindObjectsByType<TextMeshProUGUI>(FindObjectsSortMode.None).Any(t => t.text == L.T(label));
+
+        public TMP_InputField Field(string placeholder) => Object.FindObjectsByType<TMP_InputField>(FindObjectsSortMode.None).First(f => ((TMP_Text)f.placeholder).text == L.T(placeholder));
+
+        public void Dispose()
+        {
+            PlayerHost.Reset();
+            try { Directory.Delete(Home, true); } catch (IOException) { }
+        }
+    }
+}
