@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text;
 using DravaRio;
 using Xunit;
 using TMPro;
@@ -51,6 +53,23 @@ namespace DravaRio.Tests
         public bool Has(string label) => Object.FindObjectsByType<TextMeshProUGUI>(FindObjectsSortMode.None).Any(t => t.text == L.T(label));
 
         public TMP_InputField Field(string placeholder) => Object.FindObjectsByType<TMP_InputField>(FindObjectsSortMode.None).First(f => ((TMP_Text)f.placeholder).text == L.T(placeholder));
+
+        [DllImport("libc")] static extern int pipe(int[] fds);
+        [DllImport("libc")] static extern int dup2(int from, int to);
+        [DllImport("libc")] static extern int close(int fd);
+        [DllImport("libc")] static extern nint write(int fd, byte[] data, nint count);
+
+        /// <summary>
+        /// Puts the lines on this process's standard input, where the native picker reads the
+        /// operator's answer.
+        /// </summary>
+        public static void Answer(params string[] lines)
+        {
+            var fds = new int[2]; pipe(fds);
+            var bytes = Encoding.UTF8.GetBytes(string.Concat(lines.Select(l => l + "\n")));
+            write(fds[1], bytes, bytes.Length); close(fds[1]);
+            dup2(fds[0], 0); close(fds[0]);
+        }
 
         public void Dispose()
         {

@@ -29,7 +29,7 @@ namespace UnityEngine {
 }
 
 namespace UnityEngine.UI {
-    public partial class VertexHelper : IDisposable {
+    public partial class VertexHelper {
         readonly List<Vector3> positions = new List<Vector3>();
         readonly List<Color32> colors = new List<Color32>();
         readonly List<Vector4> uv0 = new List<Vector4>();
@@ -47,7 +47,6 @@ namespace UnityEngine.UI {
             mesh.colors32 = colors.ToArray();
             mesh.triangles = indices.ToArray();
         }
-        public void Dispose() { }
 
         /// <summary>Puts an offset, recoloured copy of the mesh underneath it (Shadow).</summary>
         internal void AddShadow(Color32 color, Vector2 offset) {
