@@ -13,17 +13,18 @@ namespace UnityEngine
 {
     public static partial class JsonUtility
     {
-        // Public instance fields, base class first, in declaration order; no properties.
-        static IEnumerable<FieldInfo> Fields(Type t)
+        // Public instance fields, base class first, in declaration order; no properties. Cached per type (callers may be on worker threads).
+        static readonly System.Collections.Concurrent.ConcurrentDictionary<Type, FieldInfo[]> fields = new();
+        static FieldInfo[] Fields(Type t) => fields.GetOrAdd(t, t =>
         {
             var chain = new List<Type>();
             for (var c = t; c != null && c != typeof(object) && c != typeof(ValueType); c = c.BaseType) chain.Insert(0, c);
-            return chain.SelectMany(c => c.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                .Where(f => f.IsPublic && !f.IsInitOnly && !f.IsDefined(typeof(NonSerializedAttribute)) && Supported(f.FieldType))
-                .OrderBy(f => f.MetadataToken);
-        }
+            return chain.SelectMany(c => c.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly).OrderBy(f => f.MetadataToken))
+                .Where(f => !f.IsInitOnly && !f.IsDefined(typeof(NonSerializedAttribute)) && Supported(f.FieldType)).ToArray();
+        });
         static Type Element(Type t) => t.IsArray ? t.GetElementType() : t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>) ? t.GetGenericArguments()[0] : null;
-        static bool Composite(Type t) => t.Assembly != typeof(object).Assembly && !t.IsPrimitive && !t.IsEnum && t != typeof(string) && t != typeof(decimal) && Element(t) == null && t.IsDefined(typeof(SerializableAttribute), false);
+        static readonly System.Collections.Concurrent.ConcurrentDictionary<Type, bool> composite = new();
+        static bool Composite(Type t) => composite.GetOrAdd(t, t => t.Assembly != typeof(object).Assembly && !t.IsPrimitive && !t.IsEnum && t != typeof(string) && t != typeof(decimal) && Element(t) == null && t.IsDefined(typeof(SerializableAttribute), false));
         static bool Leaf(Type t) => t.IsPrimitive || t.IsEnum || t == typeof(string);
         static bool Supported(Type t) { var e = Element(t); return e != null ? Element(e) == null && (Leaf(e) || Composite(e)) : Leaf(t) || Composite(t); }
         static object Create(Type t) => t == typeof(string) ? "" : Activator.CreateInstance(t, true);
@@ -40,16 +41,16 @@ namespace UnityEngine
         static void Line(StringBuilder sb, int depth) { if (depth >= 0) sb.Append('\n').Append(' ', depth * 4); }
         static void WriteObject(StringBuilder sb, object obj, int depth)
         {
-            var fields = Fields(obj.GetType()).ToList();
+            var fields = Fields(obj.GetType());
             sb.Append('{');
-            for (int i = 0; i < fields.Count; i++)
+            for (int i = 0; i < fields.Length; i++)
             {
                 if (i > 0) sb.Append(',');
                 Line(sb, depth < 0 ? -1 : depth + 1);
                 WriteString(sb, fields[i].Name); sb.Append(depth < 0 ? ":" : ": ");
                 WriteValue(sb, fields[i].FieldType, fields[i].GetValue(obj), depth < 0 ? -1 : depth + 1);
             }
-            if (fields.Count > 0) Line(sb, depth);
+            if (fields.Length > 0) Line(sb, depth);
             sb.Append('}');
         }
         static void WriteValue(StringBuilder sb, Type t, object v, int depth)
@@ -97,17 +98,12 @@ namespace UnityEngine
         }
 
         public static T FromJson<T>(string json) => (T)FromJson(json, typeof(T));
-        public static object FromJson(string json, Type type)
+        static object FromJson(string json, Type type)
         {
             if (string.IsNullOrWhiteSpace(json)) return type.IsValueType ? Activator.CreateInstance(type) : null;
             var target = Create(type);
             Overwrite(json, ref target);
             return target;
-        }
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            if (string.IsNullOrWhiteSpace(json)) return;
-            Overwrite(json, ref objectToOverwrite);
         }
         static void Overwrite(string json, ref object target)
         {

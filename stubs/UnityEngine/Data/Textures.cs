@@ -14,8 +14,8 @@ namespace UnityEngine
     public partial class Texture : Object
     {
         internal int w, h;
-        public virtual int width { get => w; set => w = value; }
-        public virtual int height { get => h; set => h = value; }
+        public int width => w;
+        public int height => h;
         public TextureWrapMode wrapMode { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
     }
@@ -29,9 +29,8 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             w = width; h = height; format = textureFormat; pixels = new Color32[width * height];
-            if (format == TextureFormat.RGB24) Fill(new Color32(0, 0, 0, 255));
+            if (format == TextureFormat.RGB24) Array.Fill(pixels, new Color32(0, 0, 0, 255));
         }
-        void Fill(Color32 c) { Array.Fill(pixels, c); }
         Color32 Store(Color32 c) { if (format == TextureFormat.RGB24) c.a = 255; return c; }
         int Wrap(int v, int n) => wrapMode == TextureWrapMode.Clamp ? Math.Clamp(v, 0, n - 1) : ((v % n) + n) % n;
         Color Texel(int x, int y) => pixels[Wrap(y, h) * w + Wrap(x, w)];

@@ -236,7 +236,7 @@ namespace UnityEngine
         internal static void Frame()
         {
             double now = Clock;
-            Time.unscaledDeltaTime = Time.frameCount == 0 ? 0 : (float)(now - Time.lastFrame);
+            Time.unscaledDeltaTime = Time.frameCount == 0 ? .02f : (float)(now - Time.lastFrame);
             Time.lastFrame = now;
             Time.unscaledTime = (float)now;
             Time.frameCount++;

@@ -115,16 +115,9 @@ namespace UnityEngine
     {
         public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) => new Vector2(worldPoint.x, worldPoint.y);
 
-        public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector2 localPoint)
-        {
-            var p = rect.InverseTransformPoint(new Vector3(screenPoint.x, screenPoint.y, 0));
-            localPoint = new Vector2(p.x, p.y);
-            return true;
-        }
-
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam = null)
         {
-            ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out var p);
+            var p = rect.InverseTransformPoint(new Vector3(screenPoint.x, screenPoint.y, 0));
             var r = rect.rect;
             return p.x >= r.xMin && p.x <= r.xMax && p.y >= r.yMin && p.y <= r.yMax;
         }
