@@ -87,6 +87,8 @@ namespace DravaRio
             // QA runs ignore the saved language and use --qa-language, or "zh" when that flag is
             // absent.
             L.Use(Argument("--qa-run") != null ? Argument("--qa-language") ?? "zh" : saved);
+            // The field initializer ran before the language was chosen, so its text is translated now.
+            Status = L.T(Status);
             NativeBridge.SetLanguage(L.English ? 1 : 0);
             var store = new StateStore(DataRoot);
             // Rehearsal is the default. Only a mode.txt containing exactly "formal" selects formal

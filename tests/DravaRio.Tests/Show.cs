@@ -24,10 +24,13 @@ namespace DravaRio.Tests
         public LotteryApp App { get; private set; }
         public string Root => App.DataRoot;
 
-        public Show(Action<string> prepare = null)
+        /// <param name="documents">Without a Documents folder the default data root is relative, and
+        /// the program resolves it against the working folder, here the home folder.</param>
+        public Show(Action<string> prepare = null, bool documents = true)
         {
-            Directory.CreateDirectory(Path.Combine(Home, "Documents"));
+            Directory.CreateDirectory(documents ? Path.Combine(Home, "Documents") : Home);
             Environment.SetEnvironmentVariable("HOME", Home);
+            Environment.CurrentDirectory = Home;
             prepare?.Invoke(LotteryApp.DefaultDataRoot);
             PlayerHost.Boot(typeof(LotteryApp).Assembly);
             Frames(2);

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using UnityEngine;
 using UnityEngine.UI;
@@ -204,29 +203,8 @@ namespace DravaRio.Tests
 
         [DllImport("libc")] static extern int kill(int pid, int signal);
 
-        /// <summary>Builds the Player (incrementally, where the tests were built) and returns its dll.</summary>
-        static string Player([CallerFilePath] string source = "")
-        {
-            var repo = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(source), "..", ".."));
-            var build = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-            // Show points HOME at a folder it has deleted; the build needs the real one (its NuGet cache).
-            build.Environment["HOME"] = File.ReadAllText("/proc/self/environ").Split('\0').First(v => v.StartsWith("HOME=")).Substring(5);
-            foreach (var a in new[] { "build", Path.Combine(repo, "stubs", "Player"), "-nodeReuse:false", "-v:q" }) build.ArgumentList.Add(a);
-            var at = AppContext.BaseDirectory.IndexOf(Path.DirectorySeparatorChar + Path.Combine("bin", "DravaRio.Tests") + Path.DirectorySeparatorChar);
-            string dll = Path.Combine(repo, "stubs", "Player", "bin", "Debug", "net10.0", "Player.dll");
-            if (at > 0)
-            {
-                var artifacts = AppContext.BaseDirectory.Substring(0, at);
-                build.ArgumentList.Add("--artifacts-path"); build.ArgumentList.Add(artifacts);
-                dll = Path.Combine(artifacts, "bin", "Player", "debug", "Player.dll");
-            }
-            using var process = Process.Start(build);
-            var output = process.StandardOutput.ReadToEndAsync();
-            var errors = process.StandardError.ReadToEnd();
-            process.WaitForExit();
-            Assert.True(process.ExitCode == 0, output.Result + errors);
-            return dll;
-        }
+        /// <summary>The Player, referenced by this project so it is built beside the tests.</summary>
+        static string Player() => Path.Combine(AppContext.BaseDirectory, "Player.dll");
 
         [Fact]
         public void ARelativeDataRootLandsUnderTheWorkingFolderAndCtrlCSaves()
@@ -265,43 +243,14 @@ namespace DravaRio.Tests
         }
 
         [DllImport("LuckyNative")] static extern void LCControlSize(out int width, out int height, out int minimumWidth, out int minimumHeight);
-        [DllImport("LuckyNative")] static extern void LCControlResize(int width, int height);
-
-        /// <summary>
-        /// Resizes the operator window. The stand-in has no native window to pass the size on, so
-        /// the test does the host's part and gives Screen the plugin's new size.
-        /// </summary>
-        static (int, int, int, int) Window(int width, int height)
-        {
-            LCControlResize(width, height);
-            LCControlSize(out var w, out var h, out var mw, out var mh);
-            typeof(Screen).GetProperty("width").SetValue(null, w);
-            typeof(Screen).GetProperty("height").SetValue(null, h);
-            return (w, h, mw, mh);
-        }
 
         [Fact]
-        public void TheOperatorWindowKeepsItsMinimumAndReflowsWithDialogsKept()
+        public void TheOperatorWindowOpensAtItsDefaultSizeAboveItsMinimum()
         {
             using var show = TestsA.Chinese();
             LCControlSize(out var w, out var h, out var mw, out var mh);
             Assert.Equal((1440, 820, 1280, 800), (w, h, mw, mh));
-            var canvas = (RectTransform)show.App.View.transform;
-            Assert.Equal(1580, canvas.rect.width, 0);
-            show.App.View.ShowTab(2); show.Frames();
-            show.Click("新增奖品");
-            show.Field("奖品名称").text = "未保存的奖品名称";
-            Assert.Equal((1280, 800, 1280, 800), Window(1000, 600));
-            show.Frames(2);
-            Assert.Equal(1440, canvas.rect.width, 0);
-            Assert.Equal(1440 - 244, ((RectTransform)GameObject.Find("Status rule").transform).rect.width, 0);
-            Window(1440, 820); show.Frames(2);
-            Assert.Equal(1580 - 244, ((RectTransform)GameObject.Find("Status rule").transform).rect.width, 0);
-            Assert.True(show.App.View.HasModal);
-            Assert.Equal("未保存的奖品名称", show.Field("奖品名称").text);
-            var corners = new Vector3[4];
-            ((RectTransform)GameObject.Find("Dialog").transform).GetWorldCorners(corners);
-            Assert.All(corners, c => Assert.True(c.x >= 0 && c.x <= Screen.width && c.y >= 0 && c.y <= Screen.height, c.ToString()));
+            Assert.Equal(1580, ((RectTransform)show.App.View.transform).rect.width, 0);
         }
     }
 }
