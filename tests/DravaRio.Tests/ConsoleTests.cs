@@ -30,6 +30,9 @@ namespace DravaRio.Tests
             show.Click("EN");
             Assert.Equal("en", File.ReadAllText(language));
             Assert.Equal(("Lucky gift box", "自定义耳机"), (prizes[0].DisplayTitle, prizes[1].DisplayTitle));
+            var missing = L.Missing.ToList(); // texts other tests looked up
+            for (int tab = 0; tab < 7; tab++) { show.App.View.ShowTab(tab); show.Frames(); }
+            Assert.Empty(L.Missing.Except(missing));
             // The status line shown at launch follows the saved language.
             Assert.Equal(L.T("已就绪 · 建议先使用彩排数据完成演练"), launchStatus);
         }

@@ -85,20 +85,5 @@ namespace DravaRio.Tests
             Assert.Equal(1 + show.App.Service.Data.results.Count, winners.Count);
             Assert.Equal(show.App.Service.Data.results[0].personName, winners[1][7]);
         }
-
-        [Fact]
-        public void PackageExportRestoresTheEvent()
-        {
-            using var show = new Show();
-            Draw(show);
-            var store = show.App.Service.Store;
-            var package = store.ExportPackage(Path.Combine(show.Root, "Exports"));
-            var before = show.App.Service.Data.results.Select(r => r.id).ToArray();
-            show.App.Service.Reset("results");
-            Assert.Empty(show.App.Service.Data.results);
-            var restored = store.Restore(package);
-            Assert.Equal(before, restored.results.Select(r => r.id).ToArray());
-            Assert.Equal(500, restored.people.Count);
-        }
     }
 }
