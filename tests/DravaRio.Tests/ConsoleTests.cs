@@ -55,10 +55,10 @@ namespace DravaRio.Tests
             Assert.True(app.StageWindow.Visible);
             Assert.Equal("演出模式 · 舞台窗口可自行拖动，素材选择与导出均在应用内完成", app.Status);
             Assert.False(File.Exists(Path.Combine(show.Root, "Exports", ".write-test")));
-            Assert.False(TestsA.Enabled("切换至正式"));
+            Assert.False(Show.Enabled("切换至正式"));
             app.View.ShowTab(5); show.Frames();
-            Assert.False(TestsA.Enabled("恢复活动包"));
-            Assert.False(TestsA.Enabled("设置导出文件夹"));
+            Assert.False(Show.Enabled("恢复活动包"));
+            Assert.False(Show.Enabled("设置导出文件夹"));
             app.View.ShowTab(0); show.Frames();
             show.Press(KeyCode.Space);
             show.Click("演出模式 · 已开启");
@@ -139,15 +139,15 @@ namespace DravaRio.Tests
             show.Press(KeyCode.Space);
             Assert.Equal("请先完成待补抽奖项", app.Status);
             Assert.Equal(ShowPhase.Ready, app.Phase);
-            Assert.Equal(4, TestsA.Saved(show).results.Count);
+            Assert.Equal(4, show.Saved().results.Count);
         }
 
         [Fact]
         public void ReplayShowsTheSameWinnersAgainWithoutDrawing()
         {
             using var show = TestsA.Chinese();
-            Assert.False(TestsA.Enabled("重播揭晓"));
-            TestsA.DrawToResults(show);
+            Assert.False(Show.Enabled("重播揭晓"));
+            show.DrawToResults();
             var ids = show.App.Service.Data.results.Select(r => r.id).ToArray();
             var effects = show.App.GetComponents<AudioSource>()[2];
             show.Frames();
@@ -159,7 +159,7 @@ namespace DravaRio.Tests
             Assert.Equal("WinnerCelebration", effects.clip.name);
             show.Press(KeyCode.Return);
             Assert.Equal(ShowPhase.Results, show.App.Phase);
-            var saved = TestsA.Saved(show);
+            var saved = show.Saved();
             Assert.Equal(ids, saved.results.Select(r => r.id));
             Assert.True(Assert.Single(saved.batches).displayed);
         }
@@ -230,9 +230,9 @@ namespace DravaRio.Tests
             Assert.Equal((0.5f, 0.3f), (show.App.Settings.music, show.App.Settings.sound));
             Assert.Equal(0.5f, music.volume, 3);
             Assert.Equal(0.3f, effects.volume, 3);
-            Assert.Equal(0.25f, TestsA.Saved(show).preferences.music);
+            Assert.Equal(0.25f, show.Saved().preferences.music);
             Application.Quit(0); show.Frames();
-            var saved = TestsA.Saved(show).preferences;
+            var saved = show.Saved().preferences;
             Assert.Equal((0.5f, 0.3f), (saved.music, saved.sound));
         }
 

@@ -13,16 +13,10 @@ namespace DravaRio.Tests
     {
         public static void Tab(Show show, int tab) { show.App.View.ShowTab(tab); show.Frames(); }
 
-        public static EventData Saved(Show show, bool rehearsal = true) => new StateStore(show.Root).Load(rehearsal);
-
-        public static bool Enabled(string label) => Object.FindObjectsByType<Button>(FindObjectsSortMode.None)
-            .Any(b => b.interactable && (b.name == L.T(label) || b.GetComponentInChildren<TextMeshProUGUI>()?.text == L.T(label)));
-
         /// <summary>Draws one round of the selected prize by the keys, quick-reveals it and goes on.</summary>
         public static void Draw(Show show)
         {
-            show.Press(KeyCode.Space); show.Wait(2.4f); show.Wait(2.1f); show.Press(KeyCode.Return);
-            Assert.Equal(ShowPhase.Results, show.App.Phase);
+            show.DrawToResults();
             show.App.NextRound(); show.Frames();
         }
     }
@@ -44,12 +38,12 @@ namespace DravaRio.Tests
 
             Show.Answer(""); show.Click("恢复活动包");
             Assert.False(show.App.View.HasModal);
-            Assert.Empty(TestsC.Saved(show).results);
+            Assert.Empty(show.Saved().results);
             Show.Answer(package); show.Click("恢复活动包");
             Assert.True(show.Has("用活动包替换当前模式数据"));
             show.Click("确认");
             Assert.Equal(L.T("活动包已恢复，请重新自检"), show.App.Status);
-            var restored = TestsC.Saved(show);
+            var restored = show.Saved();
             Assert.Equal(drawn, restored.results.Select(r => r.id).ToArray());
             Assert.Equal(drawn, show.App.Service.Data.results.Select(r => r.id).ToArray());
             Assert.Equal(500, restored.people.Count);
@@ -83,13 +77,13 @@ namespace DravaRio.Tests
             Show.Answer(""); show.Click("设置导出文件夹");
             Assert.Equal(exports, show.App.ExportDirectory);
             Show.Answer(folder); show.Click("设置导出文件夹");
-            Assert.Equal(folder, TestsC.Saved(show).preferences.exportDirectory);
+            Assert.Equal(folder, show.Saved().preferences.exportDirectory);
             Assert.True(show.Has(folder));
 
             // In show mode the folder can still be copied, but not opened or changed.
             show.App.SetPresentation(); show.Frames(2);
             Assert.True(show.App.Presentation);
-            Assert.False(TestsC.Enabled("打开导出文件夹") || TestsC.Enabled("设置导出文件夹"));
+            Assert.False(Show.Enabled("打开导出文件夹") || Show.Enabled("设置导出文件夹"));
             show.Click("复制导出路径");
             Assert.Equal(folder, GUIUtility.systemCopyBuffer);
         }
@@ -126,10 +120,10 @@ namespace DravaRio.Tests
             File.Copy(service.Store.StatePath, Path.Combine(show.Root, "Formal", "event.json"));
             TestsC.Tab(show, 5);
             show.Click("仅重置开奖结果"); show.Click("取消");
-            Assert.NotEmpty(TestsC.Saved(show).results);
+            Assert.NotEmpty(show.Saved().results);
             show.Click("仅重置开奖结果"); show.Click("清空开奖结果");
             Assert.Equal(L.T("重置完成"), show.App.Status);
-            var saved = TestsC.Saved(show);
+            var saved = show.Saved();
             Assert.Equal((0, 0, 500, 4), (saved.results.Count, saved.batches.Count, saved.people.Count, saved.prizes.Count));
             Assert.Equal(File.ReadAllText(service.Store.StatePath), File.ReadAllText(service.Store.StatePath + ".backup"));
 
@@ -137,7 +131,7 @@ namespace DravaRio.Tests
             service.Mutate(d => { d.preferences.margin = .1f; d.preferences.title = "星光年会"; d.preferences.exportDirectory = show.Home; });
             TestsC.Tab(show, 4);
             show.Click("恢复显示与声音默认值"); show.Click("恢复默认设置");
-            var p = TestsC.Saved(show).preferences;
+            var p = show.Saved().preferences;
             Assert.Equal((.04f, "星光年会", show.Home), (p.margin, p.title, p.exportDirectory));
 
             var orphan = Path.Combine(service.Store.ActiveDirectory, "assets", "prizes", "old.png");
@@ -145,11 +139,11 @@ namespace DravaRio.Tests
             TestsC.Tab(show, 5);
             show.Click("展开高级数据工具");
             show.Click("重置奖项与关联结果"); show.Click("清空奖项与关联记录");
-            saved = TestsC.Saved(show);
+            saved = show.Saved();
             Assert.Equal((0, 0, 500), (saved.prizes.Count, saved.templates.Count, saved.people.Count));
             Assert.False(File.Exists(orphan));
             show.Click("重置人员与关联结果"); show.Click("清空人员与关联记录");
-            saved = TestsC.Saved(show);
+            saved = show.Saved();
             Assert.Equal((0, 0), (saved.people.Count, saved.expectedPeople));
 
             show.Click("全部重置（正式与彩排）"); show.Click("先备份再清空");
@@ -157,9 +151,9 @@ namespace DravaRio.Tests
             var zips = Directory.GetFiles(show.Home, "*.zip").Select(Path.GetFileName).OrderBy(n => n).ToArray();
             Assert.Equal(2, zips.Length);
             Assert.True(zips[0].StartsWith("REHEARSAL_") != zips[1].StartsWith("REHEARSAL_"));
-            Assert.Equal("", TestsC.Saved(show).preferences.exportDirectory);
+            Assert.Equal("", show.Saved().preferences.exportDirectory);
             Assert.Equal(Path.Combine(show.Root, "Exports"), show.App.ExportDirectory);
-            Assert.Empty(TestsC.Saved(show, false).people);
+            Assert.Empty(show.Saved(false).people);
             Assert.True(service.Store.Rehearsal);
         }
 
@@ -175,7 +169,7 @@ namespace DravaRio.Tests
             show.App.View.CloseModal();
             show.Field("目标参与人数").text = "499";
             show.Click("保存目标人数");
-            Assert.Equal(499, TestsC.Saved(show).expectedPeople);
+            Assert.Equal(499, show.Saved().expectedPeople);
             Assert.Equal(L.T("待核对参与人数"), show.App.PreparationIssue);
             TestsC.Tab(show, 0);
             show.Press(KeyCode.Space);
@@ -188,7 +182,7 @@ namespace DravaRio.Tests
             show.Field("目标参与人数").text = "400";
             show.Click("保存目标人数");
             Assert.Equal(L.T("请在准备阶段维护名单，已有结果时需先明确重置结果"), show.App.Status);
-            Assert.Equal(500, TestsC.Saved(show).expectedPeople);
+            Assert.Equal(500, show.Saved().expectedPeople);
         }
 
         [Fact]
@@ -202,7 +196,7 @@ namespace DravaRio.Tests
             show.Click("重建 500 人彩排资料");
             Assert.True(show.Has("重建彩排资料"));
             show.Click("确认");
-            var saved = TestsC.Saved(show);
+            var saved = show.Saved();
             Assert.Equal(500, saved.people.Count);
             Assert.All(saved.people, p => Assert.StartsWith("demo-", p.id));
             Assert.Empty(saved.results);
@@ -211,7 +205,7 @@ namespace DravaRio.Tests
 
             show.Click("切换至正式"); show.Click("确认");
             TestsC.Tab(show, 5);
-            Assert.False(TestsC.Enabled("重建 500 人彩排资料"));
+            Assert.False(Show.Enabled("重建 500 人彩排资料"));
         }
     }
 }

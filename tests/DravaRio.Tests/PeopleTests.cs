@@ -31,8 +31,6 @@ namespace DravaRio.Tests
 
         public static SKBitmap Read(string path) => SKBitmap.Decode(path);
 
-        public static EventData Saved(Show show) => new StateStore(show.Root).Load(true);
-
         /// <summary>Clicks the button with this label inside the list row of this name.</summary>
         public static void ClickIn(this Show show, string row, string label)
         {
@@ -88,7 +86,7 @@ namespace DravaRio.Tests
             File.WriteAllText(Path.Combine(folder, "participants.csv"), "\uFEFFname,avatar\n000001,avatars/a.png\n张三,avatars\\b.jpg\n李四,照片/头像 一.png\n");
             Import(show, folder);
             Assert.Equal(L.T("成功导入 ") + 3 + L.T(" 位") + L.T("；姓名与头像已处理"), show.App.Status);
-            var data = Kit.Saved(show);
+            var data = show.Saved();
             Assert.Equal(new[] { "000001", "张三", "李四" }, data.people.Select(p => p.name));
             Assert.Equal(3, data.expectedPeople);
             var sources = new[] { (300, 200), (1536, 864), (90, 120) };
@@ -127,7 +125,7 @@ namespace DravaRio.Tests
                 Import(show, folder);
                 Assert.True(show.Has("导入失败，原名单保持不变") && show.Has(message), message);
                 show.App.View.CloseModal();
-                Assert.Equal(500, Kit.Saved(show).people.Count);
+                Assert.Equal(500, show.Saved().people.Count);
                 Assert.Empty(NewPeopleFolders(show));
             }
             var status = show.App.Status;
@@ -152,7 +150,7 @@ namespace DravaRio.Tests
             using (var portrait = Kit.Read(Path.Combine(folder, "avatars", "002.png"))) Assert.Equal((512, 512), (portrait.Width, portrait.Height));
             show.App.View.CloseModal();
             Import(show, folder);
-            Assert.Equal(2, Kit.Saved(show).people.Count);
+            Assert.Equal(2, show.Saved().people.Count);
             File.WriteAllText(csv, "name,avatar\nEdited,avatars/001.png\n");
             show.Click("生成名单模板");
             Assert.Equal("name,avatar\nEdited,avatars/001.png\n", File.ReadAllText(csv));
@@ -171,7 +169,7 @@ namespace DravaRio.Tests
             show.Click("保存人员");
             Assert.True(show.Has("请先选择本地图片"));
             Assert.True(show.App.View.HasModal);
-            Assert.Equal(500, Kit.Saved(show).people.Count);
+            Assert.Equal(500, show.Saved().people.Count);
 
             // Left half red, right half blue: only a crop zoomed ×2 against the left edge is all red.
             Show.Answer(Kit.Image(Path.Combine(show.Home, "me.jpg"), 400, 200, Red, Blue));
@@ -182,7 +180,7 @@ namespace DravaRio.Tests
             Assert.True(show.Has("裁切已预览，保存后生效"));
             show.Click("保存人员");
             Assert.False(show.App.View.HasModal);
-            var data = Kit.Saved(show);
+            var data = show.Saved();
             var added = data.people.Last();
             Assert.Equal(("王五", 501), (added.name, data.expectedPeople));
             Assert.StartsWith("assets/people/", added.source);
@@ -198,7 +196,7 @@ namespace DravaRio.Tests
             show.ClickIn(first.name, "编辑 / 裁切");
             show.Field("姓名").text = "彩排 X";
             show.Click("保存人员");
-            data = Kit.Saved(show);
+            data = show.Saved();
             Assert.Equal((first.id, "彩排 X", first.avatar), (data.people.Last().id, data.people.Last().name, data.people.Last().avatar));
             Assert.Equal(501, data.people.Count);
         }
@@ -211,7 +209,7 @@ namespace DravaRio.Tests
             var name = show.App.Service.Data.people[1].name;
             show.ClickIn(name, "删除");
             show.Click("确认");
-            var data = Kit.Saved(show);
+            var data = show.Saved();
             Assert.Equal((499, 499), (data.people.Count, data.expectedPeople));
             Assert.DoesNotContain(data.people, p => p.name == name);
 
@@ -223,14 +221,14 @@ namespace DravaRio.Tests
             show.ClickIn(show.App.Service.Data.people[0].name, "删除");
             show.Click("确认");
             Assert.True(show.Has(locked));
-            Assert.Equal(499, Kit.Saved(show).people.Count);
+            Assert.Equal(499, show.Saved().people.Count);
             show.ClickIn(show.App.Service.Data.people[0].name, "编辑 / 裁切");
             Assert.True(show.Has("名单已锁定") && show.Has(locked));
             show.App.View.CloseModal();
             Show.Answer(show.Home);
             show.Click("导入名单");
             Assert.Equal(locked, show.App.Status);
-            Assert.Equal(499, Kit.Saved(show).people.Count);
+            Assert.Equal(499, show.Saved().people.Count);
         }
 
         [Fact]

@@ -46,12 +46,12 @@ namespace DravaRio.Tests
                 Fill(show, name, "电动自行车", quantity, batch);
                 Assert.True(show.Has(message), message);
                 Assert.True(show.App.View.HasModal);
-                Assert.Equal(4, Kit.Saved(show).prizes.Count);
+                Assert.Equal(4, show.Saved().prizes.Count);
             }
             Fill(show, "特等奖", "电动自行车", "5", "5");
             Assert.False(show.App.View.HasModal);
             Assert.Equal(L.T("奖品设置已保存"), show.App.Status);
-            var p = Kit.Saved(show).prizes.Last();
+            var p = show.Saved().prizes.Last();
             Assert.Equal(("特等奖", "电动自行车", "两轮出行", 5, 5), (p.name, p.title, p.description, p.quantity, p.batchSize));
             Assert.True(Kit.HasRow("电动自行车"));
         }
@@ -71,12 +71,12 @@ namespace DravaRio.Tests
             show.Field("总份数").text = "10";
             show.Field("奖品名称").text = "新礼盒";
             show.Click("保存奖品");
-            var saved = Kit.Saved(show).prizes[0];
+            var saved = show.Saved().prizes[0];
             Assert.Equal((drawn.id, "新礼盒", 10), (saved.id, saved.title, saved.quantity));
             show.ClickIn("新礼盒", "删除");
             show.Click("确认");
             Assert.True(show.Has("已有抽取记录，请使用奖项重置处理关联结果"));
-            Assert.Equal(4, Kit.Saved(show).prizes.Count);
+            Assert.Equal(4, show.Saved().prizes.Count);
         }
 
         [Fact]
@@ -91,7 +91,7 @@ namespace DravaRio.Tests
             show.ClickIn(template.DisplayTitle, "删除");
             Assert.True(show.Has(L.T("删除") + L.T("模板")));
             show.Click("确认");
-            var data = Kit.Saved(show);
+            var data = show.Saved();
             Assert.Equal((3, 1), (data.prizes.Count, data.templates.Count));
             Assert.DoesNotContain(data.prizes, p => p.id == prize.id);
             Assert.DoesNotContain(data.templates, p => p.id == template.id);
@@ -104,7 +104,7 @@ namespace DravaRio.Tests
             var ids = show.App.Service.Data.prizes.Select(p => p.id).ToArray();
             show.ClickIn(Title(show, 1), "上移");
             show.ClickIn(Title(show, 0), "上移");
-            Assert.Equal(new[] { ids[1], ids[0], ids[2], ids[3] }, Kit.Saved(show).prizes.Select(p => p.id));
+            Assert.Equal(new[] { ids[1], ids[0], ids[2], ids[3] }, show.Saved().prizes.Select(p => p.id));
         }
 
         [Fact]
@@ -118,7 +118,7 @@ namespace DravaRio.Tests
                 show.Field("追加多少份").text = amount;
                 show.Click("保存加码");
                 Assert.True(message == null || show.Has(message), message);
-                Assert.Equal(message == null ? 33 : 30, Kit.Saved(show).prizes[0].quantity);
+                Assert.Equal(message == null ? 33 : 30, show.Saved().prizes[0].quantity);
             }
             Assert.Equal(L.T("追加已保存，从后续轮次生效"), show.App.Status);
         }
@@ -137,7 +137,7 @@ namespace DravaRio.Tests
             Assert.True(show.Has("每轮最多抽取 30 人，请调整每轮人数；奖品总份数可以超过 30"));
             show.Field("每轮人数").text = "2";
             show.Click("保存奖品");
-            var data = Kit.Saved(show);
+            var data = show.Saved();
             Assert.Equal(4, data.prizes.Count);
             Assert.Equal((3, "免单卡", 9999), (data.templates.Count, data.templates[1].title, data.templates[1].quantity));
             Assert.Equal((first.id, 2), (data.templates[2].id, data.templates[2].batchSize));
@@ -152,11 +152,11 @@ namespace DravaRio.Tests
             show.Field("本次奖品总份数").text = "abc";
             show.Click("确认激活");
             Assert.True(show.Has(L.T("数量") + L.T("必须是正整数")));
-            Assert.Equal(4, Kit.Saved(show).prizes.Count);
+            Assert.Equal(4, show.Saved().prizes.Count);
             show.Field("本次奖品总份数").text = "3";
             show.Click("确认激活");
             Assert.Equal(L.T("机动加码已激活"), show.App.Status);
-            var data = Kit.Saved(show);
+            var data = show.Saved();
             var active = Assert.Single(data.prizes, p => p.templateId == template.id);
             Assert.Equal((5, 3, template.title), (data.prizes.Count, active.quantity, active.title));
             Assert.NotEqual(template.id, active.id);
@@ -179,7 +179,7 @@ namespace DravaRio.Tests
             File.WriteAllText(Path.Combine(folder, "notes.txt"), "x");
             Show.Answer(folder);
             show.Click("选择素材目录");
-            Assert.Equal(folder, Kit.Saved(show).preferences.materialDirectory);
+            Assert.Equal(folder, show.Saved().preferences.materialDirectory);
             show.Until(() => Cell("a.png") && Cell("c.JPEG") && show.Has("无法读取"));
             show.Frames(5);
             Assert.NotNull(GameObject.Find("broken.png"));
@@ -205,17 +205,17 @@ namespace DravaRio.Tests
             show.Click("从素材库选择");
             show.Until(() => Cell("big.jpg"));
             Cell("big.jpg").onClick.Invoke(); show.Frames();
-            Assert.Equal("", Kit.Saved(show).prizes[1].image);
+            Assert.Equal("", show.Saved().prizes[1].image);
             Assert.Equal("新耳机", show.Field("奖品名称").text);
             show.Click("保存奖品");
-            var saved = Kit.Saved(show).prizes[1];
+            var saved = show.Saved().prizes[1];
             Assert.StartsWith("assets/prizes/", saved.image);
             Assert.Equal("新耳机", saved.title);
             using (var image = Kit.Read(Path.Combine(show.Root, "Rehearsal", saved.image))) Assert.Equal((1024, 512), (image.Width, image.Height));
             show.ClickIn("新耳机", "编辑");
             show.Click("使用通用奖品图");
             show.Click("保存奖品");
-            Assert.Equal("", Kit.Saved(show).prizes[1].image);
+            Assert.Equal("", show.Saved().prizes[1].image);
         }
     }
 }

@@ -53,6 +53,19 @@ namespace DravaRio.Tests
             Frames();
         }
 
+        /// <summary>Starts a round with Space and quick-reveals it with Return once the guard allows.</summary>
+        public void DrawToResults()
+        {
+            Press(KeyCode.Space); Wait(2.4f); Wait(2.1f); Press(KeyCode.Return);
+            Assert.Equal(ShowPhase.Results, App.Phase);
+            Frames();
+        }
+
+        public EventData Saved(bool rehearsal = true) => new StateStore(Root).Load(rehearsal);
+
+        public static bool Enabled(string label) => Object.FindObjectsByType<Button>(FindObjectsSortMode.None)
+            .Any(b => b.interactable && (b.name == L.T(label) || b.GetComponentInChildren<TextMeshProUGUI>()?.text == L.T(label)));
+
         public bool Has(string label) => Object.FindObjectsByType<TextMeshProUGUI>(FindObjectsSortMode.None).Any(t => t.text == L.T(label));
 
         public TMP_InputField Field(string placeholder) => Object.FindObjectsByType<TMP_InputField>(FindObjectsSortMode.None).First(f => ((TMP_Text)f.placeholder).text == L.T(placeholder));

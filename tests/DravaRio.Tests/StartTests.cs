@@ -26,18 +26,6 @@ namespace DravaRio.Tests
             prepare?.Invoke(root);
         });
 
-        public static void DrawToResults(Show show)
-        {
-            show.Press(KeyCode.Space); show.Wait(2.4f); show.Wait(2.1f); show.Press(KeyCode.Return);
-            Assert.Equal(ShowPhase.Results, show.App.Phase);
-            show.Frames();
-        }
-
-        public static EventData Saved(Show show, bool rehearsal = true) => new StateStore(show.Root).Load(rehearsal);
-
-        public static bool Enabled(string label) => Object.FindObjectsByType<Button>(FindObjectsSortMode.None)
-            .Any(b => b.interactable && (b.name == L.T(label) || b.GetComponentInChildren<TMPro.TextMeshProUGUI>()?.text == L.T(label)));
-
         /// <summary>A "crash" and a new launch on the same data root: no OnApplicationQuit runs.</summary>
         public static LotteryApp Restart(Show show)
         {
@@ -58,7 +46,7 @@ namespace DravaRio.Tests
             using var show = TestsA.Chinese(root => File.WriteAllText(Path.Combine(root, "mode.txt"), "formal\n"));
             Assert.True(show.App.Service.Store.Rehearsal);
             Assert.True(File.Exists(TestsA.Rehearsal(show.Root, "event.json.backup")));
-            var data = TestsA.Saved(show);
+            var data = show.Saved();
             Assert.Equal(500, data.people.Count);
             Assert.Equal(500, data.expectedPeople);
             Assert.Equal(("demo-1", "彩排员工 001", "demo:1"), (data.people[0].id, data.people[0].name, data.people[0].avatar));
@@ -79,7 +67,7 @@ namespace DravaRio.Tests
             using var show = TestsA.Chinese();
             show.Press(KeyCode.Space); show.Wait(2.4f); show.Wait(2.1f); show.Press(KeyCode.Space);
             Assert.Equal(ShowPhase.Revealing, show.App.Phase);
-            var batch = Assert.Single(TestsA.Saved(show).batches);
+            var batch = Assert.Single(show.Saved().batches);
             Assert.False(batch.displayed);
             var winners = show.App.Service.Data.results.Select(r => r.personId).ToArray();
 
@@ -95,7 +83,7 @@ namespace DravaRio.Tests
             Assert.Equal(selected, app.SelectedId);
             show.Click("下一轮 / 继续");
             Assert.Equal(ShowPhase.Ready, app.Phase);
-            Assert.True(Assert.Single(TestsA.Saved(show).batches).displayed);
+            Assert.True(Assert.Single(show.Saved().batches).displayed);
         }
 
         static EventData Seed(string root)
@@ -172,7 +160,7 @@ namespace DravaRio.Tests
             using var show = TestsA.Chinese();
             var modeFile = Path.Combine(show.Root, "mode.txt");
             show.Press(KeyCode.Space); show.Frames();
-            Assert.False(TestsA.Enabled("切换至正式"));
+            Assert.False(Show.Enabled("切换至正式"));
             show.App.SwitchMode();
             Assert.Equal("请先完成当前批次并退出演出模式", show.App.Status);
             Assert.False(show.App.View.HasModal);
