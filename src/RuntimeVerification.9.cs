@@ -90,12 +90,13 @@ IEnumerator Run(){app.SetLanguage("zh");LCControlResize(1280,800);yield return n
  // import.
  File.WriteAllText(Path.Combine(malformed,"participants.csv"),"name,avatar\n\"unterminated");app.ImportPeople(malformed);while(app.Busy)yield return null;yield return null;
  Check(app.View.HasModal&&app.Service.Data.people.Count==8,"malformed CSV import preserves the original formal roster and reports the error");
- string malformedText=string.Join("\n",GameObject.Find("Dialog").GetComponentsInChildren<TextMeshProUGUI>().Select(t=>t.text));
- // Any character at or above 0x80, such as leftover Chinese text, fails the English check.
+ string malformedText=string.Join("\n",GameObject.Find("Dialog").GetComponentsInChildren<TextMeshProUGUI>().Where(t=>t.text!="×").Select(t=>t.text));
+ // The close glyph × is left out; any other character at or above 0x80, such as leftover Chinese
+ // text, fails the English check.
  Check(AuditModalReceivesPointer("知道了")&&malformedText.Contains("quoted field")&&!malformedText.Any(c=>c>=0x80),"English malformed-CSV error is translated and receives pointer input above the main UI");
  File.WriteAllText(Path.Combine(directory,"english-error-evidence.txt"),malformedText);yield return AuditStep("13-english-csv-error");app.View.CloseModal();
  // All invalid-portrait, invalid-format and export-location failures likewise use the public UI callbacks.
- string[] malformedCsvs={"wrong,header\nx,y\n","name,avatar\n000001,missing.png\n"};for(int i=0;i<malformedCsvs.Length;i++){File.WriteAllText(Path.Combine(malformed,"participants.csv"),malformedCsvs[i]);app.ImportPeople(malformed);while(app.Busy)yield return null;yield return null;malformedText=string.Join("\n",GameObject.Find("Dialog").GetComponentsInChildren<TextMeshProUGUI>().Select(t=>t.text));Check(app.Service.Data.people.Count==8&&AuditModalReceivesPointer("知道了")&&!malformedText.Any(c=>c>=0x80),"English invalid header or missing portrait reports a visible error and preserves the roster");Click("知道了");}
+ string[] malformedCsvs={"wrong,header\nx,y\n","name,avatar\n000001,missing.png\n"};for(int i=0;i<malformedCsvs.Length;i++){File.WriteAllText(Path.Combine(malformed,"participants.csv"),malformedCsvs[i]);app.ImportPeople(malformed);while(app.Busy)yield return null;yield return null;malformedText=string.Join("\n",GameObject.Find("Dialog").GetComponentsInChildren<TextMeshProUGUI>().Where(t=>t.text!="×").Select(t=>t.text));Check(app.Service.Data.people.Count==8&&AuditModalReceivesPointer("知道了")&&!malformedText.Any(c=>c>=0x80),"English invalid header or missing portrait reports a visible error and preserves the roster");Click("知道了");}
  // A plain file sits where the export folder is expected, so writing the export into it must fail.
  string blocking=Path.Combine(directory,"not-a-folder");File.WriteAllText(blocking,"fixture");app.Settings.exportDirectory=blocking;app.Export(false,false);yield return null;
  Check(AuditModalReceivesPointer("知道了")&&app.Service.Data.people.Count==8,"failed CSV export reports a visible error without changing activity data");

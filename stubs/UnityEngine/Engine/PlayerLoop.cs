@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 
 namespace UnityEngine
 {
@@ -41,20 +40,6 @@ namespace UnityEngine
             ExitCode = Application.exitCode;
             PlayerLoop.Shutdown();
             return false;
-        }
-
-        public static int Run()
-        {
-            var clock = Stopwatch.StartNew();
-            double next = 0;
-            while (Step())
-            {
-                next += 1.0 / (Application.targetFrameRate > 0 ? Application.targetFrameRate : 60);
-                double wait = next - clock.Elapsed.TotalSeconds;
-                if (wait > 0) Thread.Sleep(TimeSpan.FromSeconds(wait));
-                else if (wait < -0.25) next = clock.Elapsed.TotalSeconds;
-            }
-            return ExitCode;
         }
 
         /// <summary>GetKeyDown is true in the next frame, GetKey during it.</summary>

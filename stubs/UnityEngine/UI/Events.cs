@@ -5,15 +5,11 @@ namespace UnityEngine.Events {
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
 
-    public abstract partial class UnityEventBase {
-        public abstract void RemoveAllListeners();
-    }
+    public abstract partial class UnityEventBase { }
 
     public partial class UnityEvent : UnityEventBase {
         readonly List<UnityAction> calls = new List<UnityAction>();
         public void AddListener(UnityAction call) => calls.Add(call);
-        public void RemoveListener(UnityAction call) => calls.Remove(call);
-        public override void RemoveAllListeners() => calls.Clear();
         // A snapshot, so listeners may add or remove listeners while it runs.
         public void Invoke() { foreach (var call in calls.ToArray()) call(); }
     }
@@ -22,7 +18,6 @@ namespace UnityEngine.Events {
         readonly List<UnityAction<T0>> calls = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) => calls.Add(call);
         public void RemoveListener(UnityAction<T0> call) => calls.Remove(call);
-        public override void RemoveAllListeners() => calls.Clear();
         public void Invoke(T0 arg0) { foreach (var call in calls.ToArray()) call(arg0); }
     }
 }

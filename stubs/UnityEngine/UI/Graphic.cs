@@ -10,11 +10,6 @@ namespace UnityEngine {
     public sealed partial class CanvasRenderer : Component {
         Mesh mesh;
         public bool cull { get; set; }
-        public void SetMesh(Mesh mesh) {
-            this.mesh = mesh;
-            var graphic = GetComponent<Graphic>();
-            if (graphic) graphic.meshDirty = false;
-        }
         /// <summary>Rebuilds from the graphic's OnPopulateMesh and mesh modifiers when it is dirty.</summary>
         public Mesh GetMesh() {
             var graphic = GetComponent<Graphic>();
@@ -112,9 +107,7 @@ namespace UnityEngine.UI {
         }
     }
 
-    public abstract partial class MaskableGraphic : Graphic {
-        public bool maskable { get; set; } = true;
-    }
+    public abstract partial class MaskableGraphic : Graphic { }
 
     public partial class Image : MaskableGraphic {
         public enum Type { Simple, Sliced, Tiled, Filled }
@@ -140,9 +133,7 @@ namespace UnityEngine.UI {
 
     public partial class RawImage : MaskableGraphic {
         Texture m_Texture;
-        Rect m_UVRect = new Rect(0, 0, 1, 1);
         public Texture texture { get => m_Texture; set => m_Texture = value; }
-        public Rect uvRect { get => m_UVRect; set { m_UVRect = value; SetVerticesDirty(); } }
     }
 
     /// <summary>Clips raycasts (and, in Unity, drawing) of its object and children to its graphic's rect.</summary>

@@ -80,7 +80,6 @@ namespace UnityEngine.UI {
         public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
         public partial class SliderEvent : UnityEvent<float> { }
         float m_MinValue, m_MaxValue = 1, m_Value;
-        bool m_WholeNumbers;
         RectTransform m_FillRect, m_HandleRect;
         Direction m_Direction;
         public SliderEvent onValueChanged { get; set; } = new SliderEvent();
@@ -89,8 +88,7 @@ namespace UnityEngine.UI {
         public Direction direction { get => m_Direction; set { m_Direction = value; UpdateVisuals(); } }
         public float minValue { get => m_MinValue; set { m_MinValue = value; Set(m_Value, true); UpdateVisuals(); } }
         public float maxValue { get => m_MaxValue; set { m_MaxValue = value; Set(m_Value, true); UpdateVisuals(); } }
-        public bool wholeNumbers { get => m_WholeNumbers; set { m_WholeNumbers = value; Set(m_Value, true); UpdateVisuals(); } }
-        public virtual float value { get => m_WholeNumbers ? MathF.Round(m_Value) : m_Value; set => Set(value, true); }
+        public virtual float value { get => m_Value; set => Set(value, true); }
         float normalizedValue => m_MaxValue == m_MinValue ? 0 : Math.Clamp((value - m_MinValue) / (m_MaxValue - m_MinValue), 0f, 1f);
         public virtual void SetValueWithoutNotify(float input) => Set(input, false);
 
@@ -98,7 +96,6 @@ namespace UnityEngine.UI {
 
         protected virtual void Set(float input, bool sendCallback) {
             float v = Math.Max(Math.Min(input, Math.Max(m_MinValue, m_MaxValue)), Math.Min(m_MinValue, m_MaxValue));
-            if (m_WholeNumbers) v = MathF.Round(v);
             if (m_Value == v) return;
             m_Value = v;
             UpdateVisuals();
