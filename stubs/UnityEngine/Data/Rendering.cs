@@ -33,9 +33,15 @@ namespace UnityEngine
         }
     }
 
+    public sealed partial class Shader : Object
+    {
+        public static Shader Find(string name) => new Shader { name = name };
+    }
+
     public partial class Material : Object
     {
         readonly Dictionary<string, float> floats = new Dictionary<string, float>();
+        public Material(Shader shader) { name = shader ? shader.name : ""; }
         public float GetFloat(string name) => floats.TryGetValue(name, out var v) ? v : 0f;
         public void SetFloat(string name, float value) => floats[name] = value;
     }
