@@ -52,7 +52,7 @@ namespace DravaRio
         bool dirty, celebrated;
         public string DataRoot { get; private set; }
         public static string DefaultDataRoot => Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Library", "Application Support", "DravaRio", "DravaRio", "Activities");
+            Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Library", "Application Support", "DravaRio", "DravaRio", "Activities");
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         static void Bootstrap()

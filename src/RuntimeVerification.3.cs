@@ -28,7 +28,7 @@ IEnumerator Start(){
  // Passing true only counts the step. Any error logged during preflight still fails the run
  // through OnLog.
  app.Preflight();Check(true,"full character and avatar preflight");
- Texture2D icon=Resources.Load<Texture2D>("AppIcon");string original=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal),"Library/Application Support/DravaRio/DravaRio/Activities");
+ Texture2D icon=Resources.Load<Texture2D>("AppIcon");string original=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),"Library/Application Support/DravaRio/DravaRio/Activities");
  // The product name may change, but the default data root must still resolve to the original
  // Activities folder.
  Check(Application.productName=="ohluckydraw" && icon && Path.GetFullPath(LotteryApp.DefaultDataRoot)==Path.GetFullPath(original),"renamed app has its icon and preserves the original activity directory");

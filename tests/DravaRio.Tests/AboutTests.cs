@@ -41,6 +41,7 @@ namespace DravaRio.Tests
         public void DiagnosticsReportNamesTheModeAndCountsOnly()
         {
             using var show = TestsA.Chinese();
+            var name = show.Wordmark();
             var exports = Path.Combine(show.Root, "Exports");
             var blocker = Path.Combine(show.Root, "not-a-folder");
             File.WriteAllText(blocker, "");
@@ -53,19 +54,19 @@ namespace DravaRio.Tests
             show.App.View.CloseModal(); show.Frames();
 
             show.Click("导出问题报告");
-            var report = Assert.Single(Directory.GetFiles(exports, "ohluckydraw-diagnostics-*.txt"));
+            var report = Assert.Single(Directory.GetFiles(exports, name + "-diagnostics-*.txt"));
             Assert.True(show.Has("问题报告已导出"));
             Assert.True(Shows(report));
             var target = show.App.Stage.Target;
             var lines = File.ReadAllLines(report);
-            Assert.Equal("ohluckydraw " + Application.version, lines[0]);
+            Assert.Equal(name + " " + Application.version, lines[0]);
             Assert.Equal(new[] { "Language: zh", "Mode: rehearsal", "Participants: 500", "Prizes: 4", "Results: 0", $"Canvas: {target.width}x{target.height}" }, lines.Skip(4));
             Assert.DoesNotContain(lines, l => l.Contains("彩排员工") || l.Contains(show.Root));
 
             show.App.View.CloseModal(); show.Frames();
             show.Click("切换至正式"); show.Click("确认");
             show.Click("导出问题报告");
-            var live = Directory.GetFiles(exports, "ohluckydraw-diagnostics-*.txt").Single(f => f != report);
+            var live = Directory.GetFiles(exports, name + "-diagnostics-*.txt").Single(f => f != report);
             Assert.Contains("Mode: live", File.ReadAllLines(live));
             Assert.Contains("Participants: 0", File.ReadAllLines(live));
         }
@@ -74,7 +75,7 @@ namespace DravaRio.Tests
         public void MailAndSiteLinksOpenTheirUrls()
         {
             using var show = TestsA.Chinese();
-            show.App.View.ShowTab(6); show.Frames();
+            var name = show.Wordmark();
             var urls = new List<string>();
             Application.LogCallback log = (message, _, _) => { if (message.StartsWith("OpenURL: ")) urls.Add(message.Substring(9)); };
             Application.logMessageReceived += log;
@@ -84,7 +85,7 @@ namespace DravaRio.Tests
                 show.Click("访问官网");
             }
             finally { Application.logMessageReceived -= log; }
-            Assert.Equal(new[] { "mailto:support@ohluckydraw.example?subject=ohluckydraw%20feedback", "https://ohluckydraw.example" }, urls);
+            Assert.Equal(new[] { $"mailto:support@{name}.example?subject={name}%20feedback", $"https://{name}.example" }, urls);
         }
     }
 }

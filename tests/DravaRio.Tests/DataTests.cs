@@ -28,10 +28,11 @@ namespace DravaRio.Tests
         {
             using var show = new Show();
             TestsC.Draw(show);
+            var name = show.Wordmark();
             var drawn = show.App.Service.Data.results.Select(r => r.id).ToArray();
             TestsC.Tab(show, 5);
             show.Click("导出完整活动包");
-            var package = Assert.Single(Directory.GetFiles(Path.Combine(show.Root, "Exports"), "REHEARSAL_ohluckydraw_*.zip"));
+            var package = Assert.Single(Directory.GetFiles(Path.Combine(show.Root, "Exports"), "REHEARSAL_" + name + "_*.zip"));
             Assert.Equal(L.T("导出成功：") + package, show.App.Status);
             show.App.View.CloseModal();
             show.App.Service.Reset("results");

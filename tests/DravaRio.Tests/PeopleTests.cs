@@ -76,9 +76,8 @@ namespace DravaRio.Tests
         [Fact]
         public void ImportsPortraitsOfEverySizeFromTheChosenFolder()
         {
-            using var show = new Show(documents: false);
-            Assert.False(Path.IsPathRooted(LotteryApp.DefaultDataRoot));
-            Assert.StartsWith(show.Home, show.Root);
+            using var show = new Show();
+            Assert.Equal(Path.Combine(show.Home, "Library", "Application Support", "DravaRio", "DravaRio", "Activities"), show.Root);
             var folder = Path.Combine(show.Home, "roster");
             Kit.Image(Path.Combine(folder, "avatars", "a.png"), 300, 200, Red);
             Kit.Image(Path.Combine(folder, "avatars", "b.jpg"), 1600, 900, Blue);

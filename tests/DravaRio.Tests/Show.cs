@@ -16,7 +16,7 @@ namespace DravaRio.Tests
 {
     /// <summary>
     /// Boots the program as the Player does, through the engine stand-in's loop, in a fresh home
-    /// folder: the default data root then lies inside it.
+    /// folder: the default data root then lies inside it, whatever the working folder.
     /// </summary>
     public sealed class Show : IDisposable
     {
@@ -24,13 +24,10 @@ namespace DravaRio.Tests
         public LotteryApp App { get; private set; }
         public string Root => App.DataRoot;
 
-        /// <param name="documents">Without a Documents folder the default data root is relative, and
-        /// the program resolves it against the working folder, here the home folder.</param>
-        public Show(Action<string> prepare = null, bool documents = true)
+        public Show(Action<string> prepare = null)
         {
-            Directory.CreateDirectory(documents ? Path.Combine(Home, "Documents") : Home);
+            Directory.CreateDirectory(Home);
             Environment.SetEnvironmentVariable("HOME", Home);
-            Environment.CurrentDirectory = Home;
             prepare?.Invoke(LotteryApp.DefaultDataRoot);
             PlayerHost.Boot(typeof(LotteryApp).Assembly);
             Frames(2);
@@ -67,6 +64,15 @@ namespace DravaRio.Tests
             .Any(b => b.interactable && (b.name == L.T(label) || b.GetComponentInChildren<TextMeshProUGUI>()?.text == L.T(label)));
 
         public bool Has(string label) => Object.FindObjectsByType<TextMeshProUGUI>(FindObjectsSortMode.None).Any(t => t.text == L.T(label));
+
+        /// <summary>The product's name as the About tab shows it: the wordmark just above the byline.</summary>
+        public string Wordmark()
+        {
+            App.View.ShowTab(6); Frames();
+            var byline = Object.FindObjectsByType<TextMeshProUGUI>(FindObjectsSortMode.None).Single(t => t.text == "Alex Morgan  ·  " + Application.version);
+            var texts = byline.transform.parent.GetComponentsInChildren<TextMeshProUGUI>();
+            return texts[Array.IndexOf(texts, byline) - 1].text;
+        }
 
         public TMP_InputField Field(string placeholder) => Object.FindObjectsByType<TMP_InputField>(FindObjectsSortMode.None).First(f => ((TMP_Text)f.placeholder).text == L.T(placeholder));
 
