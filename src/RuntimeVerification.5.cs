@@ -212,7 +212,7 @@ namespace DravaRio
                 "{\"count\":" + count + ",\"leftCount\":" + left.Length + ",\"rightCount\":" + right.Length
                 + ",\"leftViewportSpread\":" + leftSpread.ToString("0.000", System.Globalization.CultureInfo.InvariantCulture)
                 + ",\"rightViewportSpread\":" + rightSpread.ToString("0.000", System.Globalization.CultureInfo.InvariantCulture)
-                + ",\"directionFanDegrees\":" + (velocityDirections.Max() - velocityDirections.Min()).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + "}");
+                + ",\"directionFanDegrees\":" + (count == 0 ? 0 : velocityDirections.Max() - velocityDirections.Min()).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + "}");
             while (app.PhaseAge < 2.20f) yield return null; // enough to measure the growing fans before gravity can rain
             count = paperSystem.GetParticles(paper);
             // Odd seeds are read as the left half of the fan and even seeds as the right.
@@ -220,8 +220,8 @@ namespace DravaRio
                 .Select(v => app.Stage.Camera.WorldToViewportPoint(v.position)).ToArray();
             Vector3[] rightNow = paper.Take(count).Where(v => v.randomSeed % 2 == 0)
                 .Select(v => app.Stage.Camera.WorldToViewportPoint(v.position)).ToArray();
-            float leftWidth = leftNow.Max(v => v.x) - leftNow.Min(v => v.x);
-            float rightWidth = rightNow.Max(v => v.x) - rightNow.Min(v => v.x);
+            float leftWidth = leftNow.Length == 0 ? 0 : leftNow.Max(v => v.x) - leftNow.Min(v => v.x);
+            float rightWidth = rightNow.Length == 0 ? 0 : rightNow.Max(v => v.x) - rightNow.Min(v => v.x);
             Check(leftWidth > .25f && rightWidth > .25f, "both side fans expand across at least a quarter of the viewport within 0.35 seconds");
             File.WriteAllText(Path.Combine(directory, "celebration-fan-expansion.json"),
                 "{\"leftViewportWidth\":" + leftWidth.ToString("0.000", System.Globalization.CultureInfo.InvariantCulture)

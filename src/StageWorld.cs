@@ -14,8 +14,10 @@ namespace DravaRio
     public sealed class StageWorld : MonoBehaviour
     {
         // One canvas unit is 0.01 world units. With a 30° vertical field of view the camera stands
-        // 20.15 units in front of the canvas, so the 1080 units fill its height exactly.
-        const float Unit = 0.01f, FieldOfView = 30f, SphereRadius = 300f;
+        // 20.15 units in front of the canvas, so the 1080 units fill its height exactly. The photo
+        // sphere stands Depth units behind the canvas, so at its full radius it spans 21–74 % of
+        // the frame's height, clear of the heading and footer.
+        const float Unit = 0.01f, FieldOfView = 30f, SphereRadius = 390f, Depth = 735f;
         public RenderTexture Target { get; private set; }
         public Camera Camera { get; private set; }
         public Material OutputMaterial { get; private set; }
@@ -23,6 +25,9 @@ namespace DravaRio
         LotteryApp app;
         RectTransform canvas, content, mosaic, core, starfield, sparkle, chart;
         RawImage background;
+        GameObject seams, accretion;
+        Material photos, seam, halo;
+        ParticleSystem ignition, paper;
         TextMeshProUGUI chartLabel;
         readonly List<RawImage> tiles = new List<RawImage>();
         readonly List<Image> stars = new List<Image>();
@@ -72,9 +77,11 @@ namespace DravaRio
                 Place(star.rectTransform, (float)random.NextDouble(), (float)random.NextDouble(), -1f, 0f, size, size);
                 stars.Add(star);
             }
-            core = Place(Ui.Rect(canvas, "Orange pearl core"), .5f, .5f, .5f, .5f, 220f, 220f);
+            core = Place(Ui.Rect(canvas, "Orange pearl core"), .5f, .5f, .5f, .5f, 286f, 286f);
             core.gameObject.AddComponent<Image>().raycastTarget = false;
             mosaic = Place(Ui.Rect(canvas, "Curved photo mosaic"), .5f, .5f, .5f, .5f, 0f, 0f);
+            // The sphere, its seams and the halo are shaded from the floats that Update sets.
+            photos = new Material(Shader.Find("UI/Default")) { name = "Curved photos" };
             // Five rings of square photos on a sphere, each turned to face outward. The rotation
             // (latitude, -longitude) points the tile's forward axis at the centre.
             for (int ring = -2; ring <= 2; ring++)
@@ -82,14 +89,20 @@ namespace DravaRio
                 int count = Mathf.RoundToInt(14f * Mathf.Cos(ring * 24f * Mathf.Deg2Rad));
                 for (int j = 0; j < count; j++)
                 {
-                    var tile = Place(Ui.Rect(mosaic, "Photo"), .5f, .5f, .5f, .5f, 112f, 112f);
+                    var tile = Place(Ui.Rect(mosaic, "Photo"), .5f, .5f, .5f, .5f, 146f, 146f);
                     tile.localRotation = Quaternion.Euler(ring * 24f, -(j * 360f / count + ring * 9f), 0f);
                     tile.localPosition = tile.localRotation * new Vector3(0f, 0f, -SphereRadius);
                     var photo = tile.gameObject.AddComponent<RawImage>();
                     photo.raycastTarget = false;
+                    tile.gameObject.AddComponent<MeshRenderer>().sharedMaterial = photos;
                     tiles.Add(photo);
                 }
             }
+            seams = Effect("Photo seam particles", seam = new Material(Shader.Find("UI/Default")) { name = "Photo seams" });
+            accretion = Effect("3D accretion particles", halo = new Material(Shader.Find("UI/Default")) { name = "Accretion halo" });
+            halo.SetFloat("_FrontOpacity", .35f);
+            ignition = Effect("Ignition sparks", null).AddComponent<ParticleSystem>();
+            starfield.gameObject.AddComponent<ParticleSystem>().Play();
             content = Ui.Rect(canvas, "Current stage");
             Ui.Stretch(content);
             sparkle = Place(Ui.Rect(canvas, "Warm celebration sparkle"), 0f, 0f, 1f, 1f, 0f, 0f);
@@ -103,6 +116,7 @@ namespace DravaRio
                 spark.raycastTarget = false;
                 sparks.Add(Place(spark.rectTransform, .5f, .5f, -1f, 0f, 9f, 9f));
             }
+            paper = sparkle.gameObject.AddComponent<ParticleSystem>();
             sparkle.gameObject.SetActive(false);
             // The chart fills the frame in mid grey to every edge, with a tenth grid and circles
             // that must stay round on the wall.
@@ -123,6 +137,15 @@ namespace DravaRio
             chartLabel = Ui.Text(chart, "", 0f, 0f, 600f, 80f, 44f, Color.white, true, TextAlignmentOptions.Center);
             Place(chartLabel.rectTransform, .5f, .5f, -1f, 0f, 600f, 80f);
             Resize(app.Settings.stageWidth, app.Settings.stageHeight);
+        }
+
+        /// <summary>A 3D part of the sphere, drawn by its material's shader.</summary>
+        GameObject Effect(string name, Material material)
+        {
+            var effect = new GameObject(name);
+            effect.transform.SetParent(canvas, false);
+            if (material) effect.AddComponent<MeshRenderer>().sharedMaterial = material;
+            return effect;
         }
 
         /// <summary>
@@ -187,7 +210,8 @@ namespace DravaRio
             for (int i = 0; i < tiles.Count; i++) tiles[i].gameObject.SetActive(!s.lowQuality || i % 2 == 0);
             core.GetComponent<Image>().color = Theme;
             // The sphere sits a little below the middle, leaving bands for the heading and footer.
-            mosaic.anchoredPosition = core.anchoredPosition = new Vector2(s.offsetX * Width / 2f, -32f + s.offsetY * 540f);
+            mosaic.anchoredPosition3D = core.anchoredPosition3D = new Vector3(s.offsetX * Width / 2f, -32f + s.offsetY * 540f, Depth);
+            seams.transform.localPosition = accretion.transform.localPosition = ignition.transform.localPosition = mosaic.localPosition;
             chart.gameObject.SetActive(Calibration);
             chartLabel.text = Target.width + " × " + Target.height;
             Build();
@@ -341,7 +365,7 @@ namespace DravaRio
         /// <summary>
         /// Fires the side bursts once; they show while the winners are on stage.
         /// </summary>
-        public void Celebrate() => celebrateAt = Time.unscaledTime;
+        public void Celebrate() { celebrateAt = Time.unscaledTime; paper.Play(); }
 
         void Update()
         {
@@ -361,9 +385,23 @@ namespace DravaRio
             mosaic.localRotation = Quaternion.Euler(0f, angle, 0f);
             float grow = phase == ShowPhase.Intro ? Mathf.Clamp01(age / 3f) : 1f;
             mosaic.localScale = Vector3.one * (.3f + .7f * grow * grow * (3f - 2f * grow));
-            // Photos and core leave together at 1.3 s, before any identifier is readable.
+            // Photos, halo and core leave together at 1.3 s, before any identifier is readable; the
+            // seams shine only while the draw runs, the sparks only in the intro.
             mosaic.gameObject.SetActive(drawing || phase == ShowPhase.Intro || revealing && age < 1.3f);
+            accretion.SetActive(mosaic.gameObject.activeSelf);
+            seams.SetActive(drawing);
             core.gameObject.SetActive(drawing || revealing && age < 1.3f);
+            if (phase == ShowPhase.Intro && !ignition.isPlaying) ignition.Play();
+            if (phase != ShowPhase.Intro && ignition.isPlaying) ignition.Stop();
+            // The shaders take world units and turns: the halo lies just outside the sphere, is
+            // full once the opening is, and opens its curtain as the reveal brakes.
+            float radius = SphereRadius * Unit * mosaic.localScale.x;
+            photos.SetFloat("_Radius", radius);
+            halo.SetFloat("_Radius", radius * 1.15f);
+            halo.SetFloat("_Visibility", grow);
+            halo.SetFloat("_Curtain", revealing ? Mathf.Clamp01(age / .6f) : 0f);
+            halo.SetFloat("_Orbit", now * .05f % 1f);
+            seam.SetFloat("_Flow", now * .3f % 1f);
             if (mosaic.gameObject.activeSelf && now >= nextFace && tiles.Count > 0)
             {
                 tiles[cursor++ % tiles.Count].texture = Face();

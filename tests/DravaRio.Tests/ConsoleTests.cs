@@ -171,6 +171,8 @@ namespace DravaRio.Tests
             show.Click("播放开场点亮");
             Assert.Equal(ShowPhase.Intro, show.App.Phase);
             Assert.True(GameObject.Find("Opening headline"));
+            var sparks = show.App.Stage.transform.Find("Ignition sparks").GetComponent<ParticleSystem>();
+            Assert.True(sparks.isPlaying);
             show.Press(KeyCode.Space);
             Assert.Equal(ShowPhase.Intro, show.App.Phase);
             // 0.3 s before the end of the 7.2 s intro the countdown shows 0.
@@ -182,6 +184,7 @@ namespace DravaRio.Tests
             show.Click("播放开场点亮");
             show.Click("跳过开场");
             Assert.Equal(ShowPhase.Ready, show.App.Phase);
+            Assert.False(sparks.isPlaying);
             Assert.Empty(show.App.Service.Data.results);
             show.Press(KeyCode.Space);
             show.Click("播放开场点亮");

@@ -37,7 +37,8 @@ namespace UnityEngine
 
     public partial class AudioSource : Behaviour
     {
-        // Play state and a clock read lazily from Time.unscaledTime: position = anchor + (now - since) × pitch.
+        // Play state and a clock read lazily from the player loop's real-time clock, as the audio
+        // clock runs on within a frame: position = anchor + (now - since) × pitch.
         bool playing; float anchor, since, pitchValue = 1f;
         AudioClip clipValue;
         public float volume { get; set; } = 1f;
@@ -51,7 +52,7 @@ namespace UnityEngine
         // Moves the position to now: wraps when looping, stops at the clip's end otherwise.
         void Advance()
         {
-            var now = Time.unscaledTime;
+            var now = (float)PlayerLoop.Clock;
             if (playing && clipValue) anchor += (now - since) * pitchValue;
             since = now;
             if (!playing || !clipValue || anchor < clipValue.length) return;

@@ -72,6 +72,8 @@ namespace UnityEngine
         public Material sharedMaterial { get; set; }
     }
 
+    public partial class MeshRenderer : Renderer { }
+
     public partial class ParticleSystem : Component
     {
         public partial struct Particle
