@@ -62,7 +62,7 @@ namespace DravaRio
             Camera.transform.position = new Vector3(0f, 0f, -540f * Unit / Mathf.Tan(FieldOfView * Mathf.Deg2Rad / 2f));
             stage.worldCamera = Camera;
             // The LED grade; its floats follow the settings every frame in Update.
-            OutputMaterial = new Material(Shader.Find("UI/Default")) { name = "Stage output grade" };
+            OutputMaterial = Shaded("Stage output grade");
 
             // Children are drawn in order: background, stars, core, photos, content, sparkle, chart.
             background = Place(Ui.Rect(canvas, "Stage background"), .5f, .5f, .5f, .5f, 0f, 0f).gameObject.AddComponent<RawImage>();
@@ -81,7 +81,7 @@ namespace DravaRio
             core.gameObject.AddComponent<Image>().raycastTarget = false;
             mosaic = Place(Ui.Rect(canvas, "Curved photo mosaic"), .5f, .5f, .5f, .5f, 0f, 0f);
             // The sphere, its seams and the halo are shaded from the floats that Update sets.
-            photos = new Material(Shader.Find("UI/Default")) { name = "Curved photos" };
+            photos = Shaded("Curved photos");
             // Five rings of square photos on a sphere, each turned to face outward. The rotation
             // (latitude, -longitude) points the tile's forward axis at the centre.
             for (int ring = -2; ring <= 2; ring++)
@@ -98,8 +98,8 @@ namespace DravaRio
                     tiles.Add(photo);
                 }
             }
-            seams = Effect("Photo seam particles", seam = new Material(Shader.Find("UI/Default")) { name = "Photo seams" });
-            accretion = Effect("3D accretion particles", halo = new Material(Shader.Find("UI/Default")) { name = "Accretion halo" });
+            seams = Effect("Photo seam particles", seam = Shaded("Photo seams"));
+            accretion = Effect("3D accretion particles", halo = Shaded("Accretion halo"));
             halo.SetFloat("_FrontOpacity", .35f);
             ignition = Effect("Ignition sparks", null).AddComponent<ParticleSystem>();
             starfield.gameObject.AddComponent<ParticleSystem>().Play();
@@ -138,6 +138,9 @@ namespace DravaRio
             Place(chartLabel.rectTransform, .5f, .5f, -1f, 0f, 600f, 80f);
             Resize(app.Settings.stageWidth, app.Settings.stageHeight);
         }
+
+        /// <summary>A material whose floats the stage sets for its shader.</summary>
+        static Material Shaded(string name) => new Material(Shader.Find("UI/Default")) { name = name };
 
         /// <summary>A 3D part of the sphere, drawn by its material's shader.</summary>
         GameObject Effect(string name, Material material)
