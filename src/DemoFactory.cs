@@ -56,12 +56,12 @@ namespace DravaRio {
             cache[path] = result;
             if (high) {
                 lru.Enqueue(path);
-                // The large cache is trimmed toward 38 entries. Pinned paths go back in the queue,
-                // and the attempt count limits this to one pass, so an all-pinned queue cannot
-                // loop forever.
+                // The large cache is trimmed toward 38 entries. Pinned paths and the one just
+                // added go back in the queue, and the attempt count limits this to one pass, so an
+                // all-pinned queue cannot loop forever.
                 for (int attempts = lru.Count; large.Count > 38 && attempts-- > 0;) {
                     string oldest = lru.Dequeue();
-                    if (visibleResults.Contains(oldest)) lru.Enqueue(oldest);
+                    if (visibleResults.Contains(oldest) || oldest == path) lru.Enqueue(oldest);
                     else if (large.TryGetValue(oldest, out var old)) { Object.Destroy(old); large.Remove(oldest); }
                 }
             }

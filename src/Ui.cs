@@ -517,7 +517,7 @@ namespace DravaRio
                 if (code > 0xFFFF) i++;
                 string character = char.ConvertFromUtf32((int)code);
                 if (char.IsWhiteSpace(character, 0)) continue;
-                uint[] units = character.Length == 2 ? new uint[] { character[0], character[1] } : new uint[] { code };
+                uint[] units = { code };
                 bool found = HasGlyph(Font, (int)code, units);
                 if (!found && Font.fallbackFontAssetTable != null)
                 {
@@ -536,7 +536,7 @@ namespace DravaRio
             return string.Join("、", missing);
         }
 
-        static bool HasGlyph(TMP_FontAsset font, int code, uint[] utf16)
+        static bool HasGlyph(TMP_FontAsset font, int code, uint[] unicodes)
         {
             // For non-static fonts, a missing glyph is first added to the atlas from the source
             // font, then checked again. Calling Missing can therefore grow the atlases.
@@ -544,7 +544,7 @@ namespace DravaRio
             if (font.atlasPopulationMode != AtlasPopulationMode.Static)
             {
                 uint[] missing;
-                font.TryAddCharacters(utf16, out missing, false);
+                font.TryAddCharacters(unicodes, out missing, false);
             }
             return font.HasCharacter(code);
         }

@@ -38,6 +38,19 @@ namespace DravaRio.Tests
         }
 
         [Fact]
+        public void APortraitAskedForBesideMoreThan38PinnedOnesStaysAlive()
+        {
+            using var show = new Show();
+            var pinned = Enumerable.Range(1, 39).Select(i => "demo:" + i).ToList();
+            show.App.Images.PinResults(pinned);
+            foreach (var path in pinned) show.App.Images.Get(path, true);
+            var other = show.App.Images.Get("demo:40", true);
+            show.Frames();
+            Assert.True(other);
+            Assert.All(pinned, path => Assert.True(show.App.Images.Get(path, true)));
+        }
+
+        [Fact]
         public void VoidingAWinnerNeedsAReasonAndOpensOneReplacementDraw()
         {
             using var show = new Show();

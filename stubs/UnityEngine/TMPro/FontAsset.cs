@@ -48,14 +48,8 @@ namespace TMPro
         public bool TryAddCharacters(uint[] unicodes, out uint[] missingUnicodes, bool includeFontFeatures = false)
         {
             var missing = new List<uint>();
-            for (int i = 0; i < unicodes.Length; i++)
-            {
-                uint code = unicodes[i];
-                // A high and low surrogate in a row stand for one supplementary character.
-                if (char.IsHighSurrogate((char)code) && code <= 0xFFFF && i + 1 < unicodes.Length && unicodes[i + 1] <= 0xFFFF && char.IsLowSurrogate((char)unicodes[i + 1]))
-                    code = (uint)char.ConvertToUtf32((char)code, (char)unicodes[++i]);
+            foreach (uint code in unicodes)
                 if (!face.Has((int)code)) missing.Add(code);
-            }
             missingUnicodes = missing.ToArray();
             return missing.Count == 0;
         }
