@@ -517,13 +517,12 @@ namespace DravaRio
                 if (code > 0xFFFF) i++;
                 string character = char.ConvertFromUtf32((int)code);
                 if (char.IsWhiteSpace(character, 0)) continue;
-                uint[] units = { code };
-                bool found = HasGlyph(Font, (int)code, units);
+                bool found = HasGlyph(Font, (int)code);
                 if (!found && Font.fallbackFontAssetTable != null)
                 {
                     foreach (var fallback in Font.fallbackFontAssetTable)
                     {
-                        if (fallback && HasGlyph(fallback, (int)code, units))
+                        if (fallback && HasGlyph(fallback, (int)code))
                         {
                             found = true;
                             break;
@@ -536,7 +535,7 @@ namespace DravaRio
             return string.Join("、", missing);
         }
 
-        static bool HasGlyph(TMP_FontAsset font, int code, uint[] unicodes)
+        static bool HasGlyph(TMP_FontAsset font, int code)
         {
             // For non-static fonts, a missing glyph is first added to the atlas from the source
             // font, then checked again. Calling Missing can therefore grow the atlases.
@@ -544,7 +543,7 @@ namespace DravaRio
             if (font.atlasPopulationMode != AtlasPopulationMode.Static)
             {
                 uint[] missing;
-                font.TryAddCharacters(unicodes, out missing, false);
+                font.TryAddCharacters(new[] { (uint)code }, out missing, false);
             }
             return font.HasCharacter(code);
         }
