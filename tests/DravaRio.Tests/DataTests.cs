@@ -191,7 +191,7 @@ namespace DravaRio.Tests
         {
             using var show = new Show();
             TestsC.Draw(show);
-            show.App.Service.Mutate(d => { d.people.RemoveAt(0); d.expectedPeople = 499; });
+            show.App.Service.Mutate(d => { d.people.Remove(d.Eligible()[0]); d.expectedPeople = 499; });
             TestsC.Tab(show, 5);
             show.Click("展开高级数据工具");
             show.Click("重建 500 人彩排资料");
