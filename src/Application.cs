@@ -82,11 +82,11 @@ namespace DravaRio
             var languagePath = Path.Combine(DataRoot, "language.txt");
             // A saved choice wins. Otherwise Chinese system languages map to "zh" and everything
             // else to "en".
-            var saved = File.Exists(languagePath) ? File.ReadAllText(languagePath).Trim() :
+            var language = File.Exists(languagePath) ? File.ReadAllText(languagePath).Trim() :
                 (Application.systemLanguage is SystemLanguage.Chinese or SystemLanguage.ChineseSimplified or SystemLanguage.ChineseTraditional ? "zh" : "en");
             // QA runs ignore the saved language and use --qa-language, or "zh" when that flag is
             // absent.
-            L.Use(Argument("--qa-run") != null ? Argument("--qa-language") ?? "zh" : saved);
+            L.Use(Argument("--qa-run") != null ? Argument("--qa-language") ?? "zh" : language);
             // The field initializer ran before the language was chosen, so its text is translated now.
             Status = L.T(Status);
             NativeBridge.SetLanguage(L.English ? 1 : 0);
@@ -489,7 +489,7 @@ namespace DravaRio
                 scope == "appearance" ? L.T("恢复画面、声音与校准参数。名单、奖品和开奖结果保留。") :
                 L.T("清空当前模式的中奖、作废和补抽记录。名单、奖品和图片保留，可重新抽奖。");
             if (scope != "appearance") message += "\n\n" + L.F("当前模式：人员 {0} · 奖品 {1} · 历史抽出 {2}", Service.Data.people.Count, Service.Data.prizes.Count, Service.Data.results.Count) + otherInfo + L.T("\n\n外部原图和已导出的文件保留。");
-            var action = scope == "all" ? L.T("直接清空两种模式") : scope == "people" ? L.T("清空人员与关联记录") :
+            var confirmLabel = scope == "all" ? L.T("直接清空两种模式") : scope == "people" ? L.T("清空人员与关联记录") :
                 scope == "prizes" ? L.T("清空奖项与关联记录") : scope == "appearance" ? L.T("恢复默认设置") : L.T("清空开奖结果");
             Action apply = () =>
             {
@@ -504,7 +504,7 @@ namespace DravaRio
                 Images.Clear(); SelectedId = ""; SetPhase(ShowPhase.Ready); Stage.SetSource(Service.Data.people);
                 Status = L.T("重置完成");
             };
-            View.ConfirmReset(scope == "appearance" ? L.T("恢复显示与声音默认值") : L.T("确认清空数据"), message, action,
+            View.ConfirmReset(scope == "appearance" ? L.T("恢复显示与声音默认值") : L.T("确认清空数据"), message, confirmLabel,
                 () => Attempt(apply), scope == "all" ? () => Attempt(() => { BackupBothModes(); apply(); }) : null, scope != "appearance");
         }
 

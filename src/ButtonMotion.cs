@@ -15,7 +15,7 @@ namespace DravaRio {
         Image faceImage;
         Vector2 labelOrigin;
         Color shadowColor;
-        bool hovered, pressed, focused, wasEnabled, initialized, clipped;
+        bool hovered, pressed, focused, wasInteractable, initialized, clipped;
         float sheenAge = 1, hoverLift = 2;
         float position, velocity;
 
@@ -34,13 +34,13 @@ namespace DravaRio {
 
         void LateUpdate() {
             if (!button || !surface) return;
-            bool enabled = button.IsInteractable();
+            bool interactable = button.IsInteractable();
             // Pressing pulls toward -1, hover or focus toward 1, rest toward 0. A disabled button
             // always settles at 0.
-            float target = enabled ? pressed ? -1 : (hovered || focused ? 1 : 0) : 0;
+            float target = interactable ? pressed ? -1 : (hovered || focused ? 1 : 0) : 0;
             // Work is skipped once the spring rests exactly on target and the sheen has finished.
             // The first frame always runs.
-            if (initialized && enabled == wasEnabled && position == target && velocity == 0 && sheenAge >= 0.65f) return;
+            if (initialized && interactable == wasInteractable && position == target && velocity == 0 && sheenAge >= 0.65f) return;
             // Capping the step at 1/30 s keeps one long frame from throwing the spring far past
             // its target.
             float dt = Mathf.Min(Time.unscaledDeltaTime, 1f / 30f);
@@ -62,7 +62,7 @@ namespace DravaRio {
                 visual.localScale = Vector3.one * (1 + position * (position > 0 ? (clipped ? 0 : 0.006f) : 0.018f));
             }
             label.rectTransform.anchoredPosition = labelOrigin + new Vector2(0, visual ? amount : Mathf.Min(0, position));
-            label.alpha = enabled ? 1 : 0.55f;
+            label.alpha = interactable ? 1 : 0.55f;
             float hover = Mathf.Max(0, position);
             if (Mathf.Abs(surface.Hover - hover) > 0.001f) {
                 surface.Hover = hover;
@@ -72,10 +72,10 @@ namespace DravaRio {
                 Color c = shadowColor;
                 // Alpha is 0.065 at rest, 0.13 at full hover, and 0.02 when fully pressed or
                 // disabled.
-                c.a = enabled ? 0.065f + hover * 0.065f + Mathf.Min(0, position) * 0.045f : 0.02f;
+                c.a = interactable ? 0.065f + hover * 0.065f + Mathf.Min(0, position) * 0.045f : 0.02f;
                 shadow.color = c;
             }
-            if (enabled && sheenAge < 0.65f) {
+            if (interactable && sheenAge < 0.65f) {
                 sheenAge += Time.unscaledDeltaTime;
                 float t = Mathf.Clamp01(sheenAge / 0.65f);
                 float width = faceImage.rectTransform.rect.width;
@@ -83,8 +83,8 @@ namespace DravaRio {
                 sheen.color = new Color(1, 1, 1, Mathf.Sin(t * Mathf.PI) * (pressed ? 0.08f : 0.26f));
             } else if (sheen.color.a != 0) sheen.color = Color.clear;
             // Clearing the flags stops a re-enabled button from resuming an old hover or press.
-            if (!enabled && wasEnabled) { hovered = pressed = focused = false; sheenAge = 1; }
-            wasEnabled = enabled;
+            if (!interactable && wasInteractable) { hovered = pressed = focused = false; sheenAge = 1; }
+            wasInteractable = interactable;
             initialized = true;
         }
 

@@ -19,7 +19,7 @@ namespace DravaRio
             string first = text.Split(new[] { '\r', '\n' }, 2)[0].TrimStart('\uFEFF');
             // Semicolon or tab wins only when the first line has no comma, so "a;b" splits on ';'
             // but "a,b;c" splits on ','.
-            char comma = first.Contains(";") && !first.Contains(",") ? ';' : first.Contains("\t") && !first.Contains(",") ? '\t' : ',';
+            char delimiter = first.Contains(";") && !first.Contains(",") ? ';' : first.Contains("\t") && !first.Contains(",") ? '\t' : ',';
             // Line breaks inside quotes stay in the cell. Outside quotes, CR, LF or CRLF each end
             // one row, and rows whose cells are all empty are dropped.
             for (int i = 0; i < text.Length; i++)
@@ -28,7 +28,7 @@ namespace DravaRio
                 // A quote toggles quoting wherever it appears. Inside quotes a doubled quote
                 // yields one literal quote, so "say ""hi""" reads as say "hi".
                 if (ch == '"') { if (quoted && i + 1 < text.Length && text[i + 1] == '"') { cell.Append('"'); i++; } else quoted = !quoted; }
-                else if (!quoted && (ch == comma || ch == '\n' || ch == '\r')) { row.Add(cell.ToString()); cell.Clear(); if (ch == comma) continue; if (row.Any(s => s.Length > 0)) rows.Add(row.ToArray()); row.Clear(); if (ch == '\r' && i + 1 < text.Length && text[i + 1] == '\n') i++; }
+                else if (!quoted && (ch == delimiter || ch == '\n' || ch == '\r')) { row.Add(cell.ToString()); cell.Clear(); if (ch == delimiter) continue; if (row.Any(s => s.Length > 0)) rows.Add(row.ToArray()); row.Clear(); if (ch == '\r' && i + 1 < text.Length && text[i + 1] == '\n') i++; }
                 else cell.Append(ch);
             }
             // An unterminated quote would swallow the rest of the file into one cell, so it is

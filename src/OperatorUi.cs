@@ -311,8 +311,8 @@ namespace DravaRio
             float buttonY=phaseY+48,buttonGap=12,buttonW=(mainW-buttonGap*2)/3f;
             // In the lobby, a preparation issue replaces the draw controls with setup steps. draw,
             // reveal, next and cooldown then stay null, and Update leaves them alone.
-            bool noRoster=app.Phase==ShowPhase.Ready&&!string.IsNullOrEmpty(app.PreparationIssue);
-            if(noRoster)
+            bool showSetupSteps=app.Phase==ShowPhase.Ready&&!string.IsNullOrEmpty(app.PreparationIssue);
+            if(showSetupSteps)
             {
                 Ui.Button(body,L.T("1. 导入名单"),mainX,buttonY,buttonW,54,()=>ShowTab(1),d.people.Count==0);
                 Ui.Button(body,L.T("2. 设置奖品"),mainX+(buttonW+buttonGap),buttonY,buttonW,54,()=>ShowTab(2),d.people.Count>0&&d.prizes.Count==0);
@@ -324,7 +324,7 @@ namespace DravaRio
                 reveal = Ui.Button(body,L.T("揭晓幸运   SPACE"),mainX+(buttonW+buttonGap),buttonY,buttonW,54,app.Reveal);
                 next = Ui.Button(body,L.T("下一轮 / 继续"),mainX+(buttonW+buttonGap)*2,buttonY,buttonW,54,app.NextRound);
             }
-            if(!noRoster)
+            if(!showSetupSteps)
             {
                 // The cooldown bar sits under the middle slot, which is the reveal button.
                 var cooldownTrack=Ui.Box(body, "Cooldown track", mainX+buttonW+buttonGap, buttonY+60, buttonW, 2,
@@ -332,7 +332,7 @@ namespace DravaRio
                 cooldown = Ui.Box(cooldownTrack.transform, "Cooldown progress", 0, 0, buttonW, 2, Ui.Orange, true);
                 cooldown.type = Image.Type.Filled; cooldown.fillMethod = Image.FillMethod.Horizontal;
             }
-            Ui.Text(body,noRoster?L.T("先准备名单与奖品，再完成开始前检查。"):L.T("SPACE 开始 / 揭晓    ENTER 快速显示    M 音乐"),mainX,buttonY+70,mainW,26,11,Ui.Muted,align:TextAlignmentOptions.MidlineLeft);
+            Ui.Text(body,showSetupSteps?L.T("先准备名单与奖品，再完成开始前检查。"):L.T("SPACE 开始 / 揭晓    ENTER 快速显示    M 音乐"),mainX,buttonY+70,mainW,26,11,Ui.Muted,align:TextAlignmentOptions.MidlineLeft);
             Ui.Button(body,L.T("重播揭晓"),302,buttonY+105,152,36,app.Replay).interactable=app.Phase==ShowPhase.Results;
             Ui.Text(body,L.T("中奖者全部同屏 · 每轮最多 30 位"),470,buttonY+102,mainW-508,40,12,Ui.Muted,align:TextAlignmentOptions.MidlineLeft);
             Ui.Button(body,L.T("快速显示当前结果"),w-316,buttonY+105,152,36,app.QuickReveal);
@@ -356,9 +356,9 @@ namespace DravaRio
         {
             var d=Dialog(stageWindow?L.T("舞台窗口与 F1"):L.T("演出模式说明"),650,860);
             Ui.Text(d,stageWindow?L.T("显示观众舞台画面"):L.T("开启现场操作保护"),30,88,800,34,22,Ui.Orange,true,TextAlignmentOptions.MidlineLeft);
-            var body=stageWindow?L.T("打开、重开或将舞台窗口显示到前面。\n\n请自行将舞台拖到扩展屏，再用绿色窗口按钮全屏。\n\nF1 仅显示窗口，不会开始抽奖、重新抽取或改变已保存结果。需要现场操作保护时，请另行开启演出模式。")
+            var help=stageWindow?L.T("打开、重开或将舞台窗口显示到前面。\n\n请自行将舞台拖到扩展屏，再用绿色窗口按钮全屏。\n\nF1 仅显示窗口，不会开始抽奖、重新抽取或改变已保存结果。需要现场操作保护时，请另行开启演出模式。")
                 :L.T("开启前会检查名单、头像、字形及导出目录，并显示舞台窗口。\n\n开启后，限制导入名单、恢复活动、更换目录和背景等会前操作；抽奖、临时加码和导出仍可使用。\n\n再次点击演出模式按钮可退出，请先完成当前抽奖批次。");
-            Ui.Text(d,body,30,144,800,260,19,Ui.Ink,align:TextAlignmentOptions.TopLeft);
+            Ui.Text(d,help,30,144,800,260,19,Ui.Ink,align:TextAlignmentOptions.TopLeft);
             var note=Ui.Box(d,"Help mode note",30,425,800,112,Ui.Field,true);
             Ui.Text(note.transform,L.T("演出模式与正式 / 彩排是独立设置"),16,12,768,28,19,Ui.Ink,true,TextAlignmentOptions.MidlineLeft);
             Ui.Text(note.transform,L.T("这两个入口都会沿用当前数据。正式活动前，请在左下角确认已切换至正式活动。"),16,48,768,50,17,Ui.Muted,align:TextAlignmentOptions.MidlineLeft);
@@ -391,8 +391,8 @@ namespace DravaRio
             var d = Dialog(L.T("导出完成"), 430, 900);
             // Paths arrive separated by newlines, and only the file names are listed. The folder
             // is shown separately.
-            string fileName=string.Join("\n",paths.Split('\n').Select(Path.GetFileName));
-            Ui.Text(d, fileName, 30, 85, 840, 80, 22, Ui.Ink, true);
+            string fileNames=string.Join("\n",paths.Split('\n').Select(Path.GetFileName));
+            Ui.Text(d, fileNames, 30, 85, 840, 80, 22, Ui.Ink, true);
             Ui.Text(d, L.T("保存位置：")+"\n"+app.ExportDirectory, 30, 181, 840, 85, MinimumFontSize, Ui.Muted, align:TextAlignmentOptions.MidlineLeft);
             var note=Ui.Text(d, app.Presentation ? L.T("演出期间可复制路径；退出演出模式后可打开文件夹。") :L.T("文件已保存在本机，可打开文件夹查看。"), 30, 278, 840, 42, MinimumFontSize, Ui.Muted, align:TextAlignmentOptions.MidlineLeft);
             Ui.Button(d, L.T("打开文件夹"), 30, 340, 270, 44, OpenExportFolder).interactable = !app.Presentation;
@@ -403,7 +403,7 @@ namespace DravaRio
         /// <summary>
         /// Cancel moves to the left slot when a backup option takes the middle one.
         /// </summary>
-        public void ConfirmReset(string title, string description, string action, Action confirmed, Action backupFirst = null, bool danger = true)
+        public void ConfirmReset(string title, string description, string confirmLabel, Action confirmed, Action backupFirst = null, bool danger = true)
         {
             var d = Dialog(title, 500, 900);
             Ui.Text(d, description, 30, 85, 840, 275, 18, Ui.Muted, align:TextAlignmentOptions.MidlineLeft);
@@ -411,7 +411,7 @@ namespace DravaRio
             if(backupFirst != null)Ui.Button(d, L.T("先备份再清空"), 315, 410, 270, 44, () => { CloseModal(); backupFirst(); });
             // The dialog closes before the callback runs, so a dialog the callback opens is not
             // closed straight afterwards.
-            Ui.Button(d, action, 600, 410, 270, 44, () => { CloseModal(); confirmed(); }, !danger, danger);
+            Ui.Button(d, confirmLabel, 600, 410, 270, 44, () => { CloseModal(); confirmed(); }, !danger, danger);
         }
 
         public void Confirm(string title, string description, Action confirmed)
@@ -572,10 +572,10 @@ namespace DravaRio
                 // stored avatar matches the current sliders. With neither a source nor an avatar,
                 // preview throws, so a person cannot be saved without a chosen image.
                 if(string.IsNullOrEmpty(avatar)||!string.IsNullOrEmpty(source))preview();
-                var result=new Person{id=person?.id??Guid.NewGuid().ToString("N"),name=name.text.Trim(),source=source,avatar=avatar,thumbnail=thumb};
+                var edited=new Person{id=person?.id??Guid.NewGuid().ToString("N"),name=name.text.Trim(),source=source,avatar=avatar,thumbnail=thumb};
                 // The person is replaced by id, which moves an edited person to the end of the
                 // list. The target count follows the roster size.
-                app.Service.Mutate(data=>{data.people.RemoveAll(p=>p.id==result.id);data.people.Add(result);data.expectedPeople=data.people.Count;});
+                app.Service.Mutate(data=>{data.people.RemoveAll(p=>p.id==edited.id);data.people.Add(edited);data.expectedPeople=data.people.Count;});
                 app.Images.Clear();
             }, error), true);
         }
@@ -586,8 +586,8 @@ namespace DravaRio
         void Pager(Transform parent,float y,int page,int pages,Action<int> select)
         {
             Ui.Text(parent,(page+1)+" / "+pages+L.T(" 页"),0,y,140,40,MinimumFontSize,Ui.Muted);
-            var previous=Ui.Button(parent,L.T("上一页"),150,y,110,40,()=>select(page-1));previous.interactable=page>0;
-            var next=Ui.Button(parent,L.T("下一页"),275,y,110,40,()=>select(page+1));next.interactable=page<pages-1;
+            var previousPage=Ui.Button(parent,L.T("上一页"),150,y,110,40,()=>select(page-1));previousPage.interactable=page>0;
+            var nextPage=Ui.Button(parent,L.T("下一页"),275,y,110,40,()=>select(page+1));nextPage.interactable=page<pages-1;
         }
 
         /// <summary>
@@ -621,29 +621,27 @@ namespace DravaRio
 
         void About()
         {
-            // The local scroll content shadows the body field, so the field is reached through
-            // this.
-            float w=BodyWidth;var body=Ui.Scroll(this.body,1150);
-            Ui.Picture(body,Resources.Load<Texture2D>("AppIcon"),0,0,82,82);
-            Ui.Text(body,"ohluckydraw",108,0,w-108,54,34,Ui.Ink,true,TextAlignmentOptions.MidlineLeft);
-            Ui.Text(body,"Alex Morgan  ·  "+Application.version,110,57,w-110,30,18,Ui.Muted,align:TextAlignmentOptions.MidlineLeft);
-            Ui.Text(body,L.T("免费商用 · 离线运行 · 无需账号"),0,115,w,45,24,Ui.Orange,true);
-            Ui.Text(body,L.T("姓名、照片和开奖结果保存在本机。应用不上传这些资料，不接入广告或云端抽奖服务。"),0,180,w,70,19,Ui.Muted);
-            Ui.Button(body,L.T("快速上手"),0,282,235,48,()=>LegalDocument("QuickStart",L.T("快速上手")));
-            Ui.Button(body,L.T("免费使用条款"),250,282,235,48,()=>LegalDocument("UsageTerms",L.T("免费使用条款")));
-            Ui.Button(body,L.T("隐私与数据"),500,282,235,48,()=>LegalDocument("Privacy",L.T("隐私与数据")));
-            Ui.Button(body,L.T("第三方许可"),750,282,235,48,()=>LegalDocument("ThirdParty",L.T("第三方许可")));
-            Ui.Text(body,L.T("反馈与支持"),0,380,w,44,25,Ui.Ink,true);
-            Ui.Text(body,"support@ohluckydraw.example",0,440,w,38,22,Ui.Ink);
-            Ui.Text(body,L.T("请说明系统版本、操作步骤和问题现象。问题报告仅包含版本、设备与数量信息，不包含姓名、照片、路径或活动文案。"),0,495,w,80,18,Ui.Muted);
-            Ui.Button(body,L.T("导出问题报告"),0,602,260,48,()=>app.Attempt(()=>{Directory.CreateDirectory(app.ExportDirectory);string path=StateStore.UniquePath(app.ExportDirectory,"ohluckydraw-diagnostics-"+DateTime.UtcNow.ToString("yyyyMMdd-HHmmss"),".txt");
+            float w=BodyWidth;var content=Ui.Scroll(body,1150);
+            Ui.Picture(content,Resources.Load<Texture2D>("AppIcon"),0,0,82,82);
+            Ui.Text(content,"ohluckydraw",108,0,w-108,54,34,Ui.Ink,true,TextAlignmentOptions.MidlineLeft);
+            Ui.Text(content,"Alex Morgan  ·  "+Application.version,110,57,w-110,30,18,Ui.Muted,align:TextAlignmentOptions.MidlineLeft);
+            Ui.Text(content,L.T("免费商用 · 离线运行 · 无需账号"),0,115,w,45,24,Ui.Orange,true);
+            Ui.Text(content,L.T("姓名、照片和开奖结果保存在本机。应用不上传这些资料，不接入广告或云端抽奖服务。"),0,180,w,70,19,Ui.Muted);
+            Ui.Button(content,L.T("快速上手"),0,282,235,48,()=>LegalDocument("QuickStart",L.T("快速上手")));
+            Ui.Button(content,L.T("免费使用条款"),250,282,235,48,()=>LegalDocument("UsageTerms",L.T("免费使用条款")));
+            Ui.Button(content,L.T("隐私与数据"),500,282,235,48,()=>LegalDocument("Privacy",L.T("隐私与数据")));
+            Ui.Button(content,L.T("第三方许可"),750,282,235,48,()=>LegalDocument("ThirdParty",L.T("第三方许可")));
+            Ui.Text(content,L.T("反馈与支持"),0,380,w,44,25,Ui.Ink,true);
+            Ui.Text(content,"support@ohluckydraw.example",0,440,w,38,22,Ui.Ink);
+            Ui.Text(content,L.T("请说明系统版本、操作步骤和问题现象。问题报告仅包含版本、设备与数量信息，不包含姓名、照片、路径或活动文案。"),0,495,w,80,18,Ui.Muted);
+            Ui.Button(content,L.T("导出问题报告"),0,602,260,48,()=>app.Attempt(()=>{Directory.CreateDirectory(app.ExportDirectory);string path=StateStore.UniquePath(app.ExportDirectory,"ohluckydraw-diagnostics-"+DateTime.UtcNow.ToString("yyyyMMdd-HHmmss"),".txt");
                 File.WriteAllText(path,"ohluckydraw "+Application.version+"\nOS: "+SystemInfo.operatingSystem+"\nGPU: "+SystemInfo.graphicsDeviceName+"\nMemory MB: "+SystemInfo.systemMemorySize+"\nLanguage: "+L.Language+"\nMode: "+(app.Service.Store.Rehearsal?"rehearsal":"live")+"\nParticipants: "+app.Service.Data.people.Count+"\nPrizes: "+app.Service.Data.prizes.Count+"\nResults: "+app.Service.Data.results.Count+"\nCanvas: "+app.Stage.Target.width+"x"+app.Stage.Target.height+"\n");
                 Message(L.T("问题报告已导出"),path);}));
-            Ui.Button(body,L.T("打开反馈邮件"),280,602,260,48,()=>Application.OpenURL("mailto:support@ohluckydraw.example?subject=ohluckydraw%20feedback"));
-            Ui.Button(body,L.T("访问官网"),560,602,260,48,()=>Application.OpenURL("https://ohluckydraw.example"));
-            Ui.Text(body,L.T("活动资料与备份"),0,710,w,44,25,Ui.Ink,true);
-            Ui.Text(body,L.T("CSV 用于核对中奖名单和发奖；活动包包含配置、照片和结果，用于备份或换机。\n开始前检查会核对人数、头像、缺字和名额。资料页的重置操作只在确认后执行。"),0,774,w,100,18,Ui.Muted);
-            Ui.Text(body,L.T("本版本面向 macOS Apple Silicon。现场请提前彩排，并在演出前完成所有升级和素材准备。"),0,925,w,80,18,Ui.Muted);
+            Ui.Button(content,L.T("打开反馈邮件"),280,602,260,48,()=>Application.OpenURL("mailto:support@ohluckydraw.example?subject=ohluckydraw%20feedback"));
+            Ui.Button(content,L.T("访问官网"),560,602,260,48,()=>Application.OpenURL("https://ohluckydraw.example"));
+            Ui.Text(content,L.T("活动资料与备份"),0,710,w,44,25,Ui.Ink,true);
+            Ui.Text(content,L.T("CSV 用于核对中奖名单和发奖；活动包包含配置、照片和结果，用于备份或换机。\n开始前检查会核对人数、头像、缺字和名额。资料页的重置操作只在确认后执行。"),0,774,w,100,18,Ui.Muted);
+            Ui.Text(content,L.T("本版本面向 macOS Apple Silicon。现场请提前彩排，并在演出前完成所有升级和素材准备。"),0,925,w,80,18,Ui.Muted);
         }
 
         void LegalDocument(string file,string title)
@@ -863,9 +861,9 @@ namespace DravaRio
                 Ui.Text(row.transform,app.Service.Data.PrizeName(r)+" / "+app.Service.Data.PrizeTitle(r),96,45,w-440,28,15,Ui.Muted,align:TextAlignmentOptions.MidlineLeft);
                 Ui.Text(row.transform,r.valid?L.T("有效中奖"):L.T("作废 · ")+r.invalidReason,w-410,5,220,36,MinimumFontSize,r.valid?Ui.Gold:Ui.Orange,align:TextAlignmentOptions.MidlineLeft);
                 Ui.Text(row.transform,DateTimeOffset.Parse(r.time).LocalDateTime.ToString("MM-dd HH:mm:ss"),w-410,43,220,28,13,Ui.Muted,align:TextAlignmentOptions.MidlineLeft);
-                var void_=Ui.Button(row.transform,L.T("作废并补抽"),w-175,20,160,44,()=>VoidDialog(r));
+                var voidButton=Ui.Button(row.transform,L.T("作废并补抽"),w-175,20,160,44,()=>VoidDialog(r));
                 // Only valid results can be voided, and not while a draw is running.
-                void_.interactable=r.valid&&!app.Drawing;
+                voidButton.interactable=r.valid&&!app.Drawing;
             }
             Pager(content,130+i*94,recordsPage,pages,p=>{recordsPage=p;Rebuild();});
         }

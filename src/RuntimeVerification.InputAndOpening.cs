@@ -140,9 +140,9 @@ namespace DravaRio
             app.View.ShowTab(4);
             yield return null;
             // 25 copies of an 11-character chunk give 275 characters, far wider than the field.
-            var long_text = string.Concat(Enumerable.Repeat("年度幸运时刻 001 ", 25));
+            var longText = string.Concat(Enumerable.Repeat("年度幸运时刻 001 ", 25));
             var setting = Field("活动标题");
-            yield return CheckInputCaret(setting, long_text, "input-long-setting-title");
+            yield return CheckInputCaret(setting, longText, "input-long-setting-title");
             // A negative text offset shows the line scrolled left to keep the end caret in view.
             Check(setting.textComponent.rectTransform.anchoredPosition.x < -10,
                 "long single-line text scrolls to keep the caret visible");

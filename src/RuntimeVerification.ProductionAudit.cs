@@ -100,12 +100,12 @@ IEnumerator Run(){app.SetLanguage("zh");LCControlResize(1280,800);yield return n
  // A plain file sits where the export folder is expected, so writing the export into it must fail.
  string blocking=Path.Combine(directory,"not-a-folder");File.WriteAllText(blocking,"fixture");app.Settings.exportDirectory=blocking;app.Export(false,false);yield return null;
  Check(AuditModalReceivesPointer("知道了")&&app.Service.Data.people.Count==8,"failed CSV export reports a visible error without changing activity data");
- Click("知道了");app.Settings.exportDirectory="";int backupsBeforeLostReset=Directory.GetFiles(app.ExportDirectory,"*.zip").Length;app.ResetScope("all");yield return null;
+ Click("知道了");app.Settings.exportDirectory="";int backupsBeforeReset=Directory.GetFiles(app.ExportDirectory,"*.zip").Length;app.ResetScope("all");yield return null;
  Click("先备份再清空");yield return null;var emptyFormal=new StateStore(app.DataRoot).Load(true);
  // The zip count must rise by exactly two, one backup per mode, before both modes are cleared. The
  // store is reloaded from DataRoot so the check covers what was persisted, not only the in-memory
  // data.
- Check(app.Service.Data.people.Count==0&&app.Service.Data.prizes.Count==0&&emptyFormal.people.Count==0&&emptyFormal.prizes.Count==0&&Directory.GetFiles(app.ExportDirectory,"*.zip").Length==backupsBeforeLostReset+2,"backup-first reset exports both isolated modes before clearing their data");
+ Check(app.Service.Data.people.Count==0&&app.Service.Data.prizes.Count==0&&emptyFormal.people.Count==0&&emptyFormal.prizes.Count==0&&Directory.GetFiles(app.ExportDirectory,"*.zip").Length==backupsBeforeReset+2,"backup-first reset exports both isolated modes before clearing their data");
  app.View.ShowTab(0);yield return AuditStep("14-english-empty");
  // The all-reset leaves earlier zips in place, so the first formal backup can still be restored.
  app.Service.ReplaceData(app.Service.Store.Restore(backup),false);app.Images.Clear();app.NextRound();

@@ -10,14 +10,14 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 namespace DravaRio{public sealed partial class RuntimeVerification : MonoBehaviour{
-const string D="LuckyNative";
+const string Plugin="LuckyNative";
 private LotteryApp app;
 private string directory;
 private int checks;
 private bool failed;
 private float started;
-[DllImport(D,EntryPoint="LCControlSize")]static extern void LCControlSize(out int width,out int height,out int minimumWidth,out int minimumHeight);
-[DllImport(D,EntryPoint="LCControlResize")]static extern void LCControlResize(int width,int height);
+[DllImport(Plugin,EntryPoint="LCControlSize")]static extern void LCControlSize(out int width,out int height,out int minimumWidth,out int minimumHeight);
+[DllImport(Plugin,EntryPoint="LCControlResize")]static extern void LCControlResize(int width,int height);
 
 private IEnumerator AudioLoopChecks(){
 AudioSource[] sources=app.Audio.GetComponents<AudioSource>();
@@ -256,7 +256,7 @@ app.Service.ReplaceData(chinese,false);
 app.SelectedId=gift.id;
 app.NextRound();
 // Baselines for exact comparison after every language switch.
-string results=JsonUtility.ToJson(app.Service.Data.results[0]);
+string firstResultJson=JsonUtility.ToJson(app.Service.Data.results[0]);
 string[] people=app.Service.Data.people.Select(p=>p.id+"|"+p.name).ToArray();
 Texture2D image=app.Images.Gift;
 // Ending on English again checks that a round trip back to English still matches.
@@ -282,7 +282,7 @@ TextMeshProUGUI[] rows=app.View.GetComponentsInChildren<TextMeshProUGUI>();
 Check(app.Service.Data.prizes.Concat(app.Service.Data.templates).All(p=>
 rows.Any(t=>t.text==p.DisplayName+" / "+p.DisplayTitle)&&rows.Any(t=>t.text==p.DisplayDescription.Replace("\n"," "))),"prize list and both extra-prize templates follow "+language);
 yield return Capture("prizes-"+language);
-Check(JsonUtility.ToJson(app.Service.Data.results[0])==results&&people.SequenceEqual(app.Service.Data.people.Select(p=>p.id+"|"+p.name)),"language switch preserves exact stored winners and participant identifiers in "+language);
+Check(JsonUtility.ToJson(app.Service.Data.results[0])==firstResultJson&&people.SequenceEqual(app.Service.Data.people.Select(p=>p.id+"|"+p.name)),"language switch preserves exact stored winners and participant identifiers in "+language);
 Check(app.Images.Gift==image,"language switch reuses the text-free gift artwork in "+language);
 }
 Prize first=app.Service.Data.prizes[0];
@@ -330,7 +330,7 @@ EventData restored=app.Service.Store.Restore(package);
 // keyless copy keeps its Chinese text.
 Check(restored.prizes.First(p=>p.id==gift.id).DisplayTitle=="Lucky gift box"
 &&restored.prizes.First(p=>p.id==identical.id).DisplayTitle=="好运礼盒"
-&&JsonUtility.ToJson(restored.results[0])==results,"event package preserves default localization, custom text and exact saved winners");
+&&JsonUtility.ToJson(restored.results[0])==firstResultJson,"event package preserves default localization, custom text and exact saved winners");
 // Export returns newline-separated paths: winners first, then the summary.
 string[] exported=CsvFiles.Export(app.Service.Data,Path.Combine(directory,"export-en"),true,null).Split('\n');
 List<string[]> winnerRows=CsvFiles.Parse(File.ReadAllText(exported[0]));
@@ -346,7 +346,7 @@ app.Service.ConfigurePrize(renamed,false);
 Check(app.Service.Data.PrizeTitle(app.Service.Data.results[0])=="Lucky gift box","saved results use the original batch snapshot after the current prize is edited");
 app.Replay();
 yield return new WaitForSecondsRealtime(3.3f);
-Check(GameObject.Find("Prize headline").GetComponent<TextMeshProUGUI>().text=="Lucky gift box"&&JsonUtility.ToJson(app.Service.Data.results[0])==results,"English replay shows the original translated prize without changing saved results");
+Check(GameObject.Find("Prize headline").GetComponent<TextMeshProUGUI>().text=="Lucky gift box"&&JsonUtility.ToJson(app.Service.Data.results[0])==firstResultJson,"English replay shows the original translated prize without changing saved results");
 SaveStage("replay-en");
 app.View.ShowTab(3);
 yield return null;
