@@ -18,12 +18,11 @@ namespace DravaRio
         {
             app.View.ShowTab(0);
             yield return null;
-            var layout = default(ButtonLayout);
-            Button main = FindViewButton("开始抽奖   SPACE", ref layout);
-            Button musicButton = FindViewButton("压低 / 恢复音乐", ref layout);
+            Button main = FindViewButton("开始抽奖   SPACE");
+            Button musicButton = FindViewButton("压低 / 恢复音乐");
             Rect original = ((RectTransform)main.transform).rect;
             Vector3 origin = main.transform.position;
-            layout = new ButtonLayout { original = original, origin = origin, main = main };
+            var layout = new ButtonLayout { original = original, origin = origin, main = main };
             PointerEventData pointer = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
             int frames = 0, nextEvent = 0;
             float start = Time.unscaledTime, nextCapture = start;
@@ -44,12 +43,12 @@ namespace DravaRio
             int pressLeft = Mathf.Max(0, Mathf.FloorToInt(pressMinX * width / Screen.width / 2f) * 2);
             // Screen space counts y upward, so the top edge is flipped to a distance from the top
             // of the image.
-            int pressBottom = Mathf.Max(0, Mathf.FloorToInt((Screen.height - pressMaxY) * captureHeight / Screen.height / 2f) * 2);
+            int pressTop = Mathf.Max(0, Mathf.FloorToInt((Screen.height - pressMaxY) * captureHeight / Screen.height / 2f) * 2);
             int pressWidth = Mathf.FloorToInt((pressMaxX - pressMinX) * width / Screen.width / 2f) * 2;
             int pressHeight = Mathf.FloorToInt((pressMaxY - pressMinY) * captureHeight / Screen.height / 2f) * 2;
-            RenderTexture stage = new RenderTexture(Screen.width, Screen.height, 0);
+            RenderTexture screen = new RenderTexture(Screen.width, Screen.height, 0);
             RenderTexture small = new RenderTexture(width, captureHeight, 0);
-            Texture2D gpu = new Texture2D(width, captureHeight, TextureFormat.RGB24, false);
+            Texture2D readback = new Texture2D(width, captureHeight, TextureFormat.RGB24, false);
             byte[] pixels = new byte[width * captureHeight * 3];
             // The raw file has no header. It holds back-to-back frames of width * captureHeight *
             // 3 bytes, so a reader needs the width and height written to button-motion.json.
@@ -72,7 +71,7 @@ namespace DravaRio
                     if (nextEvent == 6 && elapsed >= 4.4f) { ExecuteEvents.Execute(musicButton.gameObject, pointer, ExecuteEvents.pointerUpHandler); nextEvent++; }
                     if (nextEvent == 7 && elapsed >= 5f) { ExecuteEvents.Execute(musicButton.gameObject, pointer, ExecuteEvents.pointerExitHandler); EventSystem.current.SetSelectedGameObject(null); nextEvent++; }
                     // From here musicButton refers to the add-prize button on tab 2.
-                    if (nextEvent == 8 && elapsed >= 5.5f) { app.View.ShowTab(2); musicButton = FindViewButton("新增奖品", ref layout); ExecuteEvents.Execute(musicButton.gameObject, pointer, ExecuteEvents.pointerEnterHandler); nextEvent++; }
+                    if (nextEvent == 8 && elapsed >= 5.5f) { app.View.ShowTab(2); musicButton = FindViewButton("新增奖品"); ExecuteEvents.Execute(musicButton.gameObject, pointer, ExecuteEvents.pointerEnterHandler); nextEvent++; }
                     if (nextEvent == 9 && elapsed >= 6.2f) { ExecuteEvents.Execute(musicButton.gameObject, pointer, ExecuteEvents.pointerDownHandler); nextEvent++; }
                     if (nextEvent == 10 && elapsed >= 6.55f) { ExecuteEvents.Execute(musicButton.gameObject, pointer, ExecuteEvents.pointerUpHandler); nextEvent++; }
                     if (nextEvent == 11 && elapsed >= 7.2f) { ExecuteEvents.Execute(musicButton.gameObject, pointer, ExecuteEvents.pointerExitHandler); EventSystem.current.SetSelectedGameObject(null); nextEvent++; }
@@ -81,12 +80,11 @@ namespace DravaRio
                     yield return new WaitForEndOfFrame();
                     if (Time.unscaledTime >= nextCapture)
                     {
-                        ScreenCapture.CaptureScreenshotIntoRenderTexture(stage);
-                        Graphics.Blit(stage, small);
+                        ScreenCapture.CaptureScreenshotIntoRenderTexture(screen);
+                        Graphics.Blit(screen, small);
                         RenderTexture previous = RenderTexture.active; RenderTexture.active = small;
-                        gpu.ReadPixels(new Rect(0f, 0f, width, captureHeight), 0, 0, false);
-                        Unity.Collections.NativeArray<byte> raw = gpu.GetRawTextureData<byte>();
-                        raw.CopyTo(pixels);
+                        readback.ReadPixels(new Rect(0f, 0f, width, captureHeight), 0, 0, false);
+                        readback.GetRawTextureData<byte>().CopyTo(pixels);
                         RenderTexture.active = previous; rawFile.Write(pixels, 0, pixels.Length); frames++;
                         // Pacing is measured from start rather than from the last capture, so
                         // drift does not build up. A slow frame is followed by an immediate
@@ -97,17 +95,16 @@ namespace DravaRio
                         // 1.65. Frame 51 is 2.08 s, after the release at 2.05. Frame 108 is 4.46
                         // s, after the music release at 4.4.
                         if (frames == 24 || frames == 43 || frames == 51 || frames == 108)
-                            File.WriteAllBytes(Path.Combine(directory, "motion-frame-" + frames + ".png"), gpu.EncodeToPNG());
+                            File.WriteAllBytes(Path.Combine(directory, "motion-frame-" + frames + ".png"), readback.EncodeToPNG());
                         if (nextEvent < 8) CheckMainButtonUnmoved(ref layout);
                     }
                 }
             }
             // Only enter, down, up and exit are sent, never a click, so no button onClick fires.
             // Any result or phase change therefore came from the visual feedback path.
-            bool ok = app.Service.Data.results.Count == 0 && app.Phase == ShowPhase.Ready;
-            Check(ok, "button feedback preview keeps draws uncommitted");
+            Check(app.Service.Data.results.Count == 0 && app.Phase == ShowPhase.Ready, "button feedback preview keeps draws uncommitted");
             float seconds = Time.unscaledTime - start;
-            stage.Release(); small.Release(); Destroy(stage); Destroy(small); Destroy(gpu);
+            screen.Release(); small.Release(); Destroy(screen); Destroy(small); Destroy(readback);
 
             LCControlResize(1280, 800);
             yield return new WaitForSecondsRealtime(0.35f);
@@ -117,7 +114,7 @@ namespace DravaRio
                 app.View.ShowTab(2);
                 yield return null;
                 yield return Capture("corners-" + language + "-idle");
-                Button add = FindViewButton("新增奖品", ref layout);
+                Button add = FindViewButton("新增奖品");
                 ExecuteEvents.Execute(add.gameObject, pointer, ExecuteEvents.pointerEnterHandler);
                 yield return new WaitForSecondsRealtime(0.25f);
                 yield return Capture("corners-" + language + "-hover");
@@ -134,7 +131,7 @@ namespace DravaRio
                 yield return Capture("corners-" + language + "-help-hover");
                 LogButtonText("hover", help);
                 ExecuteEvents.Execute(help.gameObject, pointer, ExecuteEvents.pointerExitHandler);
-                Button template = FindViewButton("新增机动模板", ref layout);
+                Button template = FindViewButton("新增机动模板");
                 ExecuteEvents.Execute(template.gameObject, pointer, ExecuteEvents.pointerEnterHandler);
                 yield return new WaitForSecondsRealtime(0.30f);
                 yield return Capture("corners-" + language + "-scroll-edge-hover");
@@ -146,7 +143,7 @@ namespace DravaRio
             // Seconds use invariant culture so the JSON always has a decimal point. The crop is in
             // capture pixels, and fps matches the 24-per-second pacing.
             string report = "{\"passed\":" + (!failed).ToString().ToLowerInvariant() + ",\"width\":" + width + ",\"height\":" + captureHeight + ",\"frames\":" + frames + ",\"seconds\":" + seconds.ToString("0.000", CultureInfo.InvariantCulture) +
-                ",\"crop\":[" + pressLeft + "," + pressBottom + "," + pressWidth + "," + pressHeight + "],\"fps\":24}";
+                ",\"crop\":[" + pressLeft + "," + pressTop + "," + pressWidth + "," + pressHeight + "],\"fps\":24}";
             File.WriteAllText(Path.Combine(directory, "button-motion.json"), report);
         }
 
@@ -155,8 +152,8 @@ namespace DravaRio
             Renderer particles = app.Stage.transform.Find("3D accretion particles").GetComponent<Renderer>();
             Material halo = particles.sharedMaterial;
             float front = halo.GetFloat("_FrontOpacity"), orbit = halo.GetFloat("_Orbit");
-            Vector3 stageCenter = app.Stage.Camera.WorldToViewportPoint(app.Stage.transform.Find("Curved photo mosaic").position);
-            float stageRadius = app.Stage.Camera.WorldToViewportPoint(app.Stage.transform.Find("Curved photo mosaic").position + app.Stage.Camera.transform.up * halo.GetFloat("_Radius")).y - stageCenter.y;
+            Vector3 sphereCenter = app.Stage.Camera.WorldToViewportPoint(app.Stage.transform.Find("Curved photo mosaic").position);
+            float sphereRadius = app.Stage.Camera.WorldToViewportPoint(app.Stage.transform.Find("Curved photo mosaic").position + app.Stage.Camera.transform.up * halo.GetFloat("_Radius")).y - sphereCenter.y;
             // Disabling app and Stage stops them from rewriting material values or moving the
             // scene between the captures below.
             app.enabled = false;
@@ -180,18 +177,18 @@ namespace DravaRio
             yield return new WaitForEndOfFrame(); Color32[] photoAfter = ReadStagePixels();
             SaveStage("surface-flow-after");
             photoParticles.SetFloat("_Flow", flow);
-            ParticleSystem background2D = app.Stage.transform.Find("Animated starfield").GetComponent<ParticleSystem>();
-            float backgroundTime = background2D.time;
+            ParticleSystem starfield = app.Stage.transform.Find("Animated starfield").GetComponent<ParticleSystem>();
+            float backgroundTime = starfield.time;
             yield return new WaitForEndOfFrame(); Color32[] backgroundBefore = ReadStagePixels(); SaveStage("starfield-before");
             yield return new WaitForSecondsRealtime(0.8f);
             yield return new WaitForEndOfFrame(); Color32[] backgroundAfter = ReadStagePixels(); SaveStage("starfield-after");
             // The starfield must keep playing on its own while app and Stage are disabled.
-            Check(background2D.isPlaying && Mathf.Abs(background2D.time - backgroundTime) > 0.05f, "starfield particles continuously move and replenish");
+            Check(starfield.isPlaying && Mathf.Abs(starfield.time - backgroundTime) > 0.05f, "starfield particles continuously move and replenish");
             particles.enabled = true; app.Stage.enabled = true; app.enabled = true;
             // The translucent difference is divided by the fully opaque difference. For example,
             // 0.9 / 4.0 = 0.225 lies inside the 0.02–0.45 band. Math.Max prevents division by zero
             // when the opaque frame shows no difference.
-            var probe = new PortraitRegion { center = stageCenter, radius = stageRadius };
+            var probe = new PortraitRegion { center = sphereCenter, radius = sphereRadius };
             double meanDifference = RegionDifference(translucent, background, 0, ref probe), opaqueDifference = RegionDifference(opaque, background, 0, ref probe), relativeContrast = meanDifference / Math.Max(0.001, opaqueDifference);
             double rear = RegionDifference(background, culled, 1, ref probe), rotation = RegionDifference(translucent, rotated, 2, ref probe);
             double surfaceFlowMotion = RegionDifference(photoBefore, photoAfter, 3, ref probe);

@@ -185,7 +185,7 @@ namespace DravaRio
             }
         }
 
-        private Button FindViewButton(string value, ref ButtonLayout layout) => app.View.GetComponentsInChildren<Button>().First(b => b.GetComponentInChildren<TextMeshProUGUI>()?.text == L.T(value));
+        private Button FindViewButton(string value) => app.View.GetComponentsInChildren<Button>().First(b => b.GetComponentInChildren<TextMeshProUGUI>()?.text == L.T(value));
 
         private void CheckMainButtonUnmoved(ref ButtonLayout layout)
         { if (((RectTransform)layout.main.transform).rect != layout.original || layout.main.transform.position != layout.origin) failed = true; }

@@ -62,10 +62,10 @@ namespace DravaRio
                     (calibration.height - unity.height * fit) / 2 + .17f * unity.height * fit);
                 // Bilinear sampling reads the target at the same normalized point, so the two
                 // images need not share a resolution.
-                Color dirty = calibration.GetPixel((int)sample.x, (int)sample.y), clean = unity.GetPixelBilinear(.51f, .17f);
+                Color nativeColor = calibration.GetPixel((int)sample.x, (int)sample.y), unityColor = unity.GetPixelBilinear(.51f, .17f);
                 // Each channel may differ by up to 0.08 to allow for window compositing and
                 // scaling, but a flipped or black-biased frame still fails.
-                Check(Mathf.Abs(dirty.r - clean.r) < .08f && Mathf.Abs(dirty.g - clean.g) < .08f && Mathf.Abs(dirty.b - clean.b) < .08f,
+                Check(Mathf.Abs(nativeColor.r - unityColor.r) < .08f && Mathf.Abs(nativeColor.g - unityColor.g) < .08f && Mathf.Abs(nativeColor.b - unityColor.b) < .08f,
                     "native stage orientation and color match Unity canvas");
                 // Textures created at runtime hold native memory that is only released by Destroy.
                 // Every capture in this routine is destroyed after use.
@@ -82,9 +82,9 @@ namespace DravaRio
 
             // Working on a copy keeps the selected prize unchanged. A batch of 1 gives the single
             // saved winner that the results check expects.
-            Prize control = app.SelectedPrize.Copy();
-            control.batchSize = 1;
-            app.Service.ConfigurePrize(control, false);
+            Prize prize = app.SelectedPrize.Copy();
+            prize.batchSize = 1;
+            app.Service.ConfigurePrize(prize, false);
             app.StartDraw();
             yield return SpinAccelerationChecks();
             RectTransform eyebrow = GameObject.Find("Award eyebrow").GetComponent<RectTransform>();
@@ -105,8 +105,8 @@ namespace DravaRio
             Vector3 sphereCenter = app.Stage.Camera.WorldToViewportPoint(mosaic.position);
             Vector3 sphereTop = app.Stage.Camera.WorldToViewportPoint(mosaic.position + app.Stage.Camera.transform.up * radius);
             Vector3 sphereBottom = app.Stage.Camera.WorldToViewportPoint(mosaic.position - app.Stage.Camera.transform.up * radius);
-            // The critical failure had sphere edges behind headings/footer. Enforce
-            // the actual projected viewport gaps, not just a scale ratio.
+            // The sphere's edges must stay clear of the headings and footer, so the actual
+            // projected viewport gaps are checked, not just a scale ratio.
             Check(Mathf.Abs(sphereCenter.x - .5f) < .01f && sphereCenter.y > .44f && sphereCenter.y < .5f
                 && sphereTop.y < .84f && sphereBottom.y > .13f,
                 "photo sphere centers in content area with clear heading and footer space");
@@ -207,7 +207,6 @@ namespace DravaRio
                 "both side emitters start across broad areas rather than single cannon points");
             Check(count > 100 && velocityDirections.Max() - velocityDirections.Min() > 50,
                 "side bursts spread across a wide fan of directions rather than one diagonal column");
-            // Interleaved left/right seeds belong to one half of the mirrored fan.
             File.WriteAllText(Path.Combine(directory, "celebration-fan-verification.json"),
                 "{\"count\":" + count + ",\"leftCount\":" + left.Length + ",\"rightCount\":" + right.Length
                 + ",\"leftViewportSpread\":" + leftSpread.ToString("0.000", System.Globalization.CultureInfo.InvariantCulture)
@@ -249,7 +248,7 @@ namespace DravaRio
             yield return WindowCapture("native-results-4x1");
             Check(app.Service.Data.results.Count == 1 && WinnerNamesFit(), "two windows and resizing keep one saved winner");
 
-            // A fresh deterministic draw proves every participant card is actually visible.
+            // Skipping a replay must show the same saved winners again.
             app.Replay();
             yield return new WaitForSecondsRealtime(1.2f);
             app.QuickReveal();
@@ -307,10 +306,10 @@ namespace DravaRio
             // while the 60/30 batch is locked.
             app.Service.Reset("results");
             app.NextRound();
-            Prize control = app.SelectedPrize.Copy();
-            control.quantity = 60;
-            control.batchSize = 30;
-            app.Service.ConfigurePrize(control, false);
+            Prize prize = app.SelectedPrize.Copy();
+            prize.quantity = 60;
+            prize.batchSize = 30;
+            app.Service.ConfigurePrize(prize, false);
             app.Settings.stageWidth = 3840; app.Settings.stageHeight = 960;
             app.StageWindow.enabled = true;
             app.Refresh();
@@ -328,8 +327,8 @@ namespace DravaRio
             yield return new WaitForEndOfFrame();
             string[] ids = app.Service.Data.results.Select(r => r.id).ToArray();
 
-            // Congested widths include extreme wide, tall phone, split-screen,
-            // square, large desktop and a deliberately minimal native window.
+            // Congested widths include extreme wide, split-screen, large desktop and a
+            // deliberately minimal native window.
             foreach (Vector2Int size in new[] { new Vector2Int(1200, 300), new Vector2Int(1440, 270),
                 new Vector2Int(1200, 400), new Vector2Int(960, 540), new Vector2Int(1280, 800), new Vector2Int(480, 120) })
             {
