@@ -280,7 +280,7 @@ namespace DravaRio
                 Ui.Picture(row.transform, app.Images.Get(p.image), 11, 23, 46, 46);
                 Ui.Text(row.transform, p.DisplayName, 69, 8, 170, 28, 16, Ui.Muted, align:TextAlignmentOptions.MidlineLeft);
                 var title=Ui.Text(row.transform, p.DisplayTitle, 69, 35, 170, 28, 18, Ui.Ink, align:TextAlignmentOptions.MidlineLeft);
-                title.enableAutoSizing=true;title.fontSizeMin=16;title.fontSizeMax=18;
+                title.enableAutoSizing=true;title.fontSizeMin=MinimumFontSize;title.fontSizeMax=18;
                 title.textWrappingMode=TextWrappingModes.NoWrap;title.overflowMode=TextOverflowModes.Ellipsis;
                 Ui.Text(row.transform, app.Service.Data.Active(p.id) + " / " + p.quantity + L.T(" 份"), 69, 66, 170, 24,
                     MinimumFontSize, Ui.Muted, align:TextAlignmentOptions.MidlineLeft);
@@ -694,7 +694,7 @@ namespace DravaRio
         {
             float w=BodyWidth;
             var row=Ui.Box(parent,p.DisplayTitle,0,y,w,132,Ui.Panel,true);
-            Ui.Picture(row.transform,app.Images.Get(p.image),14,MinimumFontSize,98,98);
+            Ui.Picture(row.transform,app.Images.Get(p.image),14,16,98,98);
             Ui.Text(row.transform,p.DisplayName+" / "+p.DisplayTitle,132,10,w-540,40,22,Ui.Ink,true,TextAlignmentOptions.MidlineLeft);
             Ui.Text(row.transform,p.DisplayDescription.Replace("\n"," "),132,55,w-540,35,15,Ui.Muted,align:TextAlignmentOptions.MidlineLeft);
             Ui.Text(row.transform,template?L.F("共 {0} 份 · 每轮 {1} 位",p.quantity,p.batchSize):L.F("共 {0} 份 · 每轮 {1} 位 · 有效 {2} · 待填 {3}",p.quantity,p.batchSize,app.Service.Data.Active(p.id),app.Service.Data.Remaining(p.id)),132,96,w-350,25,14,Ui.Gold,align:TextAlignmentOptions.MidlineLeft);
@@ -748,7 +748,7 @@ namespace DravaRio
             Ui.Text(d, L.T("总份数 / 总中奖人数"), 30, 350, 350, 28, MinimumFontSize, Ui.Muted);
             var quantity = Ui.Input(d, p.quantity.ToString(), L.T("总份数"), 30, 385, 355, 48);
             Ui.Text(d, L.T("每轮抽取人数（1～30）"), 410, 350, 370, 28, MinimumFontSize, Ui.Muted);
-            var batch = Ui.Input(d, Mathf.Min(p.batchSize,30).ToString(), L.T("每轮人数"), 410, 385, 375, 48);
+            var batch = Ui.Input(d, Mathf.Min(p.batchSize,LotteryService.MaxBatchSize).ToString(), L.T("每轮人数"), 410, 385, 375, 48);
             var picture = Ui.Picture(d, app.Images.Get(p.image,true), 30, 461, 180, 180);
             Ui.Button(d, L.T("从素材库选择"), 235, 475, 210, 46, () => {
                 // The typed fields are captured before Gallery replaces this dialog. Unparsable

@@ -124,7 +124,7 @@ namespace DravaRio
             buttonSheen = sheenTexture;
             var sheenPixels = new Color[128];
             for (int i = 0; i < sheenPixels.Length; i++)
-                sheenPixels[i] = new Color(1f, 1f, 1f, Mathf.Pow(Mathf.Sin(i / 127f * 3.1415927f), 3f));
+                sheenPixels[i] = new Color(1f, 1f, 1f, Mathf.Pow(Mathf.Sin(i / 127f * Mathf.PI), 3f));
             buttonSheen.SetPixels(sheenPixels);
             buttonSheen.Apply();
         }
@@ -173,7 +173,7 @@ namespace DravaRio
         {
             // Anywhere under an OperatorUi, text is never smaller than 16. The parent's own
             // component counts too, so the parent must already be in that hierarchy.
-            if (parent.GetComponentInParent<OperatorUi>()) size = Mathf.Max(16f, size);
+            if (parent.GetComponentInParent<OperatorUi>()) size = Mathf.Max(OperatorUi.MinimumFontSize, size);
             var text = Rect(parent, "Text", x, y, w, h).gameObject.AddComponent<TextMeshProUGUI>();
             text.font = Font;
             text.text = value;
@@ -243,7 +243,7 @@ namespace DravaRio
             if (operatorStyle)
             {
                 label.enableAutoSizing = true;
-                label.fontSizeMin = 16f;
+                label.fontSizeMin = OperatorUi.MinimumFontSize;
                 // Long labels shrink down to 16 and never grow past their chosen size.
                 label.fontSizeMax = label.fontSize;
             }
@@ -289,7 +289,7 @@ namespace DravaRio
             var label = Text(box.transform, value, 18f, 0f, w - 28f, h, 17f, selected ? Orange : Hex("6E5B51"), selected, TextAlignmentOptions.MidlineLeft);
             label.textWrappingMode = TextWrappingModes.NoWrap;
             label.enableAutoSizing = true;
-            label.fontSizeMin = 16f;
+            label.fontSizeMin = OperatorUi.MinimumFontSize;
             label.fontSizeMax = 17f;
             button.onClick.AddListener(() => action?.Invoke());
             return button;
@@ -328,7 +328,7 @@ namespace DravaRio
                 var label = Text(hitArea.transform, value, 8f, 0f, width - 16f, h, h >= 40f ? 18 : 16, highlighted ? Color.white : Ink, highlighted, TextAlignmentOptions.Center);
                 label.textWrappingMode = TextWrappingModes.NoWrap;
                 label.enableAutoSizing = true;
-                label.fontSizeMin = 16f;
+                label.fontSizeMin = OperatorUi.MinimumFontSize;
                 label.fontSizeMax = label.fontSize;
                 // Group buttons have no separate visual or shadow, so those are passed as null.
                 hitArea.gameObject.AddComponent<ButtonMotion>().Initialize(null, label, face, null, sheen);
