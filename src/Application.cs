@@ -501,7 +501,7 @@ namespace DravaRio
                     Service.Reset("all");
                     Service.SwitchMode(original);
                 }
-                Images.Clear(); SelectedId = ""; SetPhase(ShowPhase.Ready); Stage.SetSource(Service.Data.people);
+                Images.Clear(); SelectedId = ""; SetPhase(ShowPhase.Ready);
                 Status = L.T("重置完成");
             };
             View.ConfirmReset(scope == "appearance" ? L.T("恢复显示与声音默认值") : L.T("确认清空数据"), message, confirmLabel,

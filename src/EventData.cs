@@ -83,7 +83,7 @@ public static class PeopleImporter {
   // Each import gets its own asset folder, so a failed run deletes only its own images.
   var people=new List<Person>();var importedRows=new HashSet<string>(StringComparer.Ordinal);var directory="assets/people-"+Guid.NewGuid().ToString("N");Exception error=null;List<string[]> rows=null;
   try{
-   rows=CsvFiles.Parse(System.IO.File.ReadAllText(System.IO.Path.Combine(folder,"participants.csv"))).ToList();
+   rows=CsvFiles.Parse(System.IO.File.ReadAllText(System.IO.Path.Combine(folder,"participants.csv")));
    // The BOM is trimmed from the first header cell. At least one data row is required.
    if(rows.Count<2||rows[0].Length<2||rows[0][0].Trim('\uFEFF',' ','\t')!="name"||rows[0][1].Trim()!="avatar")throw new System.IO.IOException(L.T("CSV 表头应为 name,avatar，且至少有一位人员"));
   }catch(Exception e){error=e;}
@@ -99,7 +99,7 @@ public static class PeopleImporter {
     var name=row[0].Trim();
     // The key is NFC name plus full path, so composed and decomposed forms match. The same name
     // with a different photo is allowed.
-    if(!importedRows.Add((name.Normalize(System.Text.NormalizationForm.FormC)+"\n"+path.Normalize(System.Text.NormalizationForm.FormC)))){
+    if(!importedRows.Add(name.Normalize(System.Text.NormalizationForm.FormC)+"\n"+path.Normalize(System.Text.NormalizationForm.FormC))){
      throw new System.IO.IOException(L.F("第 {0} 行与之前的姓名和头像完全重复",i+1));
     }
     var id=Guid.NewGuid().ToString("N");var p=new Person{id=id,name=name,

@@ -288,7 +288,7 @@ namespace DravaRio
                 var click=row.gameObject.AddComponent<Button>();string id=p.id;click.onClick.AddListener(()=>app.SelectPrize(id));
             }
             if(d.prizes.Count==0)Ui.Text(prizeList,L.T("请先配置奖项"),0,10,252,50,MinimumFontSize,Ui.Muted,align:TextAlignmentOptions.MidlineLeft);
-            float mainX=302, right=w, mainW=right-mainX;
+            float mainX=302, mainW=w-mainX;
             // The preview is a quarter of the main column, clamped to 190 to 240. A w of 1178
             // gives mainW 876 and a preview height of 219.
             float previewH=Mathf.Clamp(mainW/4f,190,240);

@@ -1,7 +1,3 @@
-using UnityEngine;
-using UnityEngine.Events;
-using UnityEngine.UI;
-
 namespace DravaRio
 {
     /// <summary>
