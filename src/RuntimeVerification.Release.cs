@@ -73,8 +73,8 @@ namespace DravaRio {
                 }
                 app.View.ShowTab(5);yield return null;Click("展开高级数据工具");yield return null;
                 app.View.GetComponentInChildren<ScrollRect>().verticalNormalizedPosition=0;yield return null;
-                var data=app.View.GetComponentsInChildren<Button>().Select(b=>b.GetComponentInChildren<TextMeshProUGUI>()).Where(t=>t).ToArray();
-                Check(data.All(t=>{t.ForceMeshUpdate();return t.textBounds.size.x<=t.rectTransform.rect.width+1&&t.textBounds.size.y<=t.rectTransform.rect.height+1;}),"advanced data controls fit at the minimum window size in "+language);
+                var labels=app.View.GetComponentsInChildren<Button>().Select(b=>b.GetComponentInChildren<TextMeshProUGUI>()).Where(t=>t).ToArray();
+                Check(labels.All(t=>{t.ForceMeshUpdate();return t.textBounds.size.x<=t.rectTransform.rect.width+1&&t.textBounds.size.y<=t.rectTransform.rect.height+1;}),"advanced data controls fit at the minimum window size in "+language);
                 yield return Capture("release-"+language+"-advanced-tools");Click("收起高级数据工具");yield return null;
                 app.View.ShowTab(0);yield return null;
                 foreach(var help in new[]{"Show mode help","Stage window help"}) {
